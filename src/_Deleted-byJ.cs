@@ -1,0 +1,161 @@
+using System.Diagnostics;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using System.Windows;
+using AppSharingClasses;
+
+/// <summary>
+/// Drives a native encoder on a worker thread that loops while the first byte of the native encoder
+/// object is non-zero.
+/// </summary>
+public class VideoEncoder
+{
+    private unsafe NativeEncoder* ve;
+    private bool threadStarted;
+    private unsafe byte* m_rawBuffer;
+    private int width, m_startTick;
+
+    public static event EventHandler _Deleted;
+    private static EventHandler keyFrameRequested;
+
+    protected static void OnKeyFrameRequested(object sender, EventArgs e)
+    {
+        EventHandler handler = keyFrameRequested;
+        if (handler != null) handler(sender, e);
+    }
+    protected static void OnDeleted(object sender, EventArgs e)
+    {
+        EventHandler handler = _Deleted;
+        if (handler != null) handler(sender, e);
+    }
+    private unsafe void EncoderThreadMain()
+    {
+        Console.WriteLine("EncoderThreadMain begin");
+        while (*(byte*)ve != 0)
+        {
+            Module1.g(ve);
+            // The sleep interval between encode steps comes from the native encoder, in
+            // milliseconds.
+            Thread.Sleep((int)Module1.f(ve));
+        }
+        Console.WriteLine("Exiting VideoEncoderInterface::EncoderThreadMain");
+    }
+    private List<RTPClientInterface> rtpClientList;
+
+    public delegate void FrameHandler(object sender, int mSec);
+
+    public unsafe void Stop()
+    {
+        Module1.e(ve);
+        // An unstarted thread cannot be joined. A running one gets 500 ms to see the stop flag
+        // before it is aborted.
+        if (thread.ThreadState != System.Threading.ThreadState.Unstarted)
+        {
+            if (!thread.Join(500))  // wait for it
+                thread.Abort();     // if it can't, kill it
+        }
+    }
+
+    private Thread thread;
+
+    public unsafe void RequestKeyFrame()
+    {
+        Console.WriteLine("VideoEncoderInterface:: received key frame request");
+        Module1.h(ve);
+
+        EventHandler handler = _Deleted;
+        if (handler != null) handler(this, new EventArgs());
+
+        // The encoder thread starts on the first key frame request only, and that moment is the
+        // zero point for GetElapsedSeconds.
+        if (!threadStarted)
+        {
+            threadStarted = true;
+            thread.Start();
+            m_startTick = Environment.TickCount;
+        }
+    }
+
+    public unsafe void ForceKeyFrame(bool throughputCritical)
+    {
+        Console.WriteLine("VideoEncoderInterface:: forcing key frame");
+
+        if (throughputCritical)
+            AnalyticsReporter.Instance.Report((AnalyticsEventArgs)80);
+
+        Module1.h(ve);
+    }
+
+    public unsafe int GetFrameCount()
+    {
+        return Module1.b(ve);
+    }
+
+    public unsafe void SetBitrate(double q)
+    {
+        AnalyticsReporter.Instance.Report((AnalyticsEventArgs)74);
+        Module1.b(ve, q);
+    }
+    public unsafe void SetFrameRate(double q)
+    {
+        AnalyticsReporter.Instance.Report((AnalyticsEventArgs)75);
+        Module1.a(ve, q);
+    }
+    public unsafe void SetQuality(int br)
+    {
+        Module1.a(ve, (double)br, 0);
+    }
+    public void NotifyClients(int hz)
+    {
+        foreach (RTPClientInterface client in rtpClientList)
+            client.f(hz);
+    }
+
+    public unsafe void SendFrameToClients(FrameData* frame, ChannelHeader* header, FrameMetadata* metadata)
+    {
+        foreach (RTPClientInterface client in rtpClientList)
+            client.e(frame, header, metadata);
+    }
+
+    public double GetElapsedSeconds()
+    {
+        double elapsed;
+        // Environment.TickCount wraps about every 24.9 days; the int subtraction still gives the
+        // right difference across one wrap.
+        elapsed = (double)(Environment.TickCount - m_startTick) / 1000; //in seconds
+        return elapsed;
+    }
+
+    public unsafe void SetEnabled(bool enabled)
+    {
+        Module1.a(ve, enabled);
+    }
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+internal struct NativeBuffer
+{
+    [SpecialName]
+    public unsafe static void CopyFrom(NativeBuffer* a, NativeBuffer* b)
+    {
+        *((int*)a) = 0;
+        *((int*)a + 1) = 0;
+        Module1.a((NativeCopyTarget*)a, (NativeCopyTarget*)b);
+    }
+
+    [SpecialName]
+    public unsafe static void Release(NativeBuffer* a)
+    {
+        // The second int holds the handle to release; zero means nothing is held.
+        uint num = (uint)*((int*)a + 1);
+        if (num != 0u)
+        {
+            Module1.b(num);
+        }
+    }
+}
