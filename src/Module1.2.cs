@@ -306,7 +306,7 @@ public class AnalyticsSender
   		var content = new System.Net.Http.StreamContent(stream);
 		content.Headers.ContentType = contentType;
 		
-		System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> task = client.PostAsync("http://analytics.example/record_batch_events", content);
+		System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> task = client.PostAsync(AppSharingSettings.Properties.Settings.Default.AnalyticsUrl, content);
 		System.Action<System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage>> callback = HandleResponse;
 		task.ContinueWith(callback);
 	}
@@ -374,8 +374,8 @@ public partial class AnalyticsReporter : AnalyticsListener
 	}
 	
 	/// <summary>
-	/// Hands the events that were just sent to the queue, starts a fresh pending list, and then
-	/// persists.
+	/// Replaces the queue's events, which were just sent, by those recorded during the send,
+	/// starts a fresh pending list, and then persists.
 	/// </summary>
 	public virtual void OnRequestSucceeded()
 	{
