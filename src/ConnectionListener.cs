@@ -16,6 +16,17 @@ public class ConnectionListener : IConnectionListener, IDisposable
 
     private SessionClient connection;
 
+    /// <summary>
+    /// Listens to connection, and becomes its Listener. With listenForTunnel set, StartListening
+    /// waits for incoming tunnels on it.
+    /// </summary>
+    public ConnectionListener(SessionClient connection, [MarshalAs(UnmanagedType.U1)] bool listenForTunnel)
+    {
+        this.connection = connection;
+        this.listenForTunnel = listenForTunnel;
+        connection.Listener = this;
+    }
+
     public TunnelSession Tunnel
     {
         get

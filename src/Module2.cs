@@ -322,6 +322,14 @@ public class BuddyEventArgs : EventArgs, IDisposable
 
  public class TextEventArgs : EventArgs, IDisposable
 {
+	public TextEventArgs(string a_message, object a_sender, string a_detail)
+	{
+		Message = a_message;
+		Detail = a_detail;
+	}
+
+	public string Detail { get; set; }
+
 	private void ReleaseResources()
 	{
 	}

@@ -40,6 +40,8 @@ public class SessionClient : ChannelMessage, IDisposable
 
     protected byte[] rxBuffer;
 
+    protected ConnectionBuffer connectionBuffer;
+
     protected ConnectionState state;
 
     protected uint bufferSize;
@@ -101,6 +103,18 @@ public class SessionClient : ChannelMessage, IDisposable
         dispatcher.SendRtp(data, length, this);
     }
 
+    /// <summary>
+    /// Frames the message as MessageFactory.SerializeMessage does and sends it on the tunnel.
+    /// </summary>
+    public unsafe void SendMessage(FBProtocol.ControlMessage message)
+    {
+        byte[] data = MessageFactory.SerializeMessage(message).ToArray();
+        fixed (byte* bytes = data)
+        {
+            dispatcher.SendData(bytes, (uint)data.Length, this);
+        }
+    }
+
     public void Activate()
     {
         dispatcher.SetMode(this, PayloadKind.Default);
@@ -129,6 +143,20 @@ public class SessionClient : ChannelMessage, IDisposable
     public override void Start()
     {
         eventListener.OnConnectionClosed(this);
+    }
+
+    /// <summary>
+    /// The dispatcher delivers the tunnel's control data here; every whole frame collected so far
+    /// goes to the listener as a ControlMessage.
+    /// </summary>
+    public override void SendBytes(byte[] data)
+    {
+        connectionBuffer.Append(data);
+        FBProtocol.ControlMessage message;
+        while ((message = connectionBuffer.ReadMessage()) != null)
+        {
+            eventListener.OnConnectionReceivedMessage(this, message);
+        }
     }
 
     public override void ReceiveBytes(byte[] data)
