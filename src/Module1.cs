@@ -221,7 +221,7 @@ internal partial class Module1
     {
         // The word at offset 4 is a 32-bit pointer to another object whose ClientHandle sits 12
         // bytes in. The int arithmetic relies on a 32-bit process.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).h(((int)ctf));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).NotifyStatusChanged(((int)ctf));
     }
 
     internal static unsafe void HandleRpsiMessage(ClientNotifier* ctd, uint cte, ulong ctf)
@@ -230,7 +230,7 @@ internal partial class Module1
         Console.WriteLine("Got RPSI!!!");
         // The 64-bit argument is truncated to int before forwarding, so only its low 32 bits reach
         // the client.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).e(((int)ctf));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).NotifyStatusChanged(((int)ctf));
     }
 
     internal static unsafe void ForwardEvent(EventRouter* ctd, uint cte, byte ctf, uint ctg)
@@ -244,7 +244,7 @@ internal partial class Module1
     {
         // The whole buffer is handed over, and ctg is reported back as the number of bytes
         // written. The cte argument is ignored.
-        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).e(ctf, (uint)ctg);
+        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).SendRtp(ctf, (uint)ctg);
         return ctg;
     }
 
@@ -252,7 +252,7 @@ internal partial class Module1
     {
         // This behaves exactly like WriteBufferToTarget: same call, same return value, and cte is
         // ignored.
-        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).e(ctf, (uint)ctg);
+        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).SendRtp(ctf, (uint)ctg);
         return ctg;
     }
 
@@ -308,10 +308,9 @@ internal partial class Module1
         // The GCHandle slot of a ChannelState is at offset 12. Every channel call below reaches
         // its RTPClientInterface through that slot.
         cth = (ChannelState*)((nuint)ctd + 12);
-        // j() is called before e(), so the client sees the channel id before the entry data
-        // arrives.
-        GetClientTarget((ClientHandle*)cth).j(((int)cte));
-        GetClientTarget((ClientHandle*)cth).e(ctf, ctg, c(ctd), a(ctd));
+        // The bitrate is reported before the statistics.
+        GetClientTarget((ClientHandle*)cth).NotifyBitrateChanged(((int)cte));
+        GetClientTarget((ClientHandle*)cth).NotifyStatistics(ctf, ctg, c(ctd), a(ctd));
     }
 
     internal static unsafe void SetChannelMode(ChannelState* ctd, int cte)
@@ -329,7 +328,7 @@ internal partial class Module1
         // cleared here. Byte 92 is overwritten on every call with the client's answer.
         if (*(byte*)((nuint)ctd + 8) == 0 && *(byte*)((nuint)ctd + 95) == 0)
             *(sbyte*)((nuint)ctd + 95) = 1;
-        *(bool*)((nuint)ctd + 92) = GetClientTarget((ClientHandle*)((nuint)ctd + 12)).g(cte);
+        *(bool*)((nuint)ctd + 92) = GetClientTarget((ClientHandle*)((nuint)ctd + 12)).RequestKeyFrame(cte);
     }
 
     internal static unsafe void CopyChannelHeader(ChannelState* ctd, HeaderBuffer* cte, ChannelHeader* ctf)
@@ -350,17 +349,17 @@ internal partial class Module1
 
     internal static unsafe void UpdateChannel(ChannelState* ctd, int cte, int ctf)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).e(cte, ctf, c(ctd), a(ctd));
+        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatistics(cte, ctf, c(ctd), a(ctd));
     }
 
     internal static unsafe void SetChannelLevel(ChannelState* ctd, int cte)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).h(cte);
+        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatusChanged(cte);
     }
 
     internal static unsafe void SubmitChannel(ChannelState* ctd, int cte)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).e(cte);
+        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatusChanged(cte);
     }
 
     [DebuggerStepThrough]

@@ -62,6 +62,18 @@ public class VideoEncoder
 
     private Thread thread;
 
+    /// <summary>
+    /// Feeds the given RTP clients with frames encoded from the capture's bitmap. The thread is
+    /// created here and started by the first RequestKeyFrame.
+    /// </summary>
+    public unsafe VideoEncoder(List<RTPClientInterface> clients, WindowCapture capture)
+    {
+        rtpClientList = clients;
+        NativeEncoder* memory = (NativeEncoder*)Module1.AllocateMemory(64u);
+        ve = Module1.CreateEncoder(memory, this, capture);
+        thread = new Thread(EncoderThreadMain);
+    }
+
     public unsafe void RequestKeyFrame()
     {
         Console.WriteLine("VideoEncoderInterface:: received key frame request");
@@ -112,13 +124,13 @@ public class VideoEncoder
     public void NotifyClients(int hz)
     {
         foreach (RTPClientInterface client in rtpClientList)
-            client.f(hz);
+            client.NotifyFrameRateChanged(hz);
     }
 
     public unsafe void SendFrameToClients(FrameData* frame, ChannelHeader* header, FrameMetadata* metadata)
     {
         foreach (RTPClientInterface client in rtpClientList)
-            client.e(frame, header, metadata);
+            client.SubmitFrame(frame, header, metadata);
     }
 
     public double GetElapsedSeconds()

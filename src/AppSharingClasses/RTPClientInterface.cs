@@ -86,6 +86,48 @@ namespace AppSharingClasses
             }
         }
 
+        public event StatusHandler BitrateChanged
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                bitrateChangedHandler = (StatusHandler)Delegate.Combine(bitrateChangedHandler, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                bitrateChangedHandler = (StatusHandler)Delegate.Remove(bitrateChangedHandler, value);
+            }
+        }
+
+        public event StatusHandler StatisticsUpdated
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                statisticsHandler = (StatusHandler)Delegate.Combine(statisticsHandler, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                statisticsHandler = (StatusHandler)Delegate.Remove(statisticsHandler, value);
+            }
+        }
+
+        public event StatusHandler FrameRateChanged
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                frameRateChangedHandler = (StatusHandler)Delegate.Combine(frameRateChangedHandler, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                frameRateChangedHandler = (StatusHandler)Delegate.Remove(frameRateChangedHandler, value);
+            }
+        }
+
         public unsafe RTPClientInterface(SessionClient session, [MarshalAs(UnmanagedType.U1)] bool decode)
         {
             this.session = session;
