@@ -17,6 +17,12 @@ public class DescriptorCache : IDisposable
         cachedHandle = null;
         cachedEntry = null;
         this.name = name;
+        // The module's icon groups go through SelectLargestEntry; the delegate lives until the
+        // enumeration returns.
+        LoadCallback callback = SelectLargestEntry;
+        fixed (char* moduleName = name)
+            Module1.EnumResourceNames(Module1.GetModuleHandle(moduleName), (char*)14, (void*)Marshal.GetFunctionPointerForDelegate(callback), 0);
+        GC.KeepAlive(callback);
     }
 
     /// <summary>

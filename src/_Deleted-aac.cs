@@ -41,6 +41,9 @@ public unsafe class WindowCapture : IDisposable
         UseDefaultBounds = 1;
         Source = source;
         Mode = CaptureMode.On;
+        ExcludedHandles = new List<IntPtr>();
+        CapturedHandles = new List<IntPtr>();
+        HandleBitmaps = new Hashtable();
         RectBuffer = (NativeRect*)Module1.a(16u);
         PixelBuffer = null;
         // InitializeDc must run first, since the buffer DCs below are created from ScreenDc and
@@ -132,7 +135,7 @@ public unsafe class WindowCapture : IDisposable
     public void UpdateBounds()
     {
         if (UseDefaultBounds != 0)
-            SourceBounds = Source.d;
+            SourceBounds = Source.NativeOwner;
         else
             Module1.a(WindowHandle, SourceBounds);
 
