@@ -113,9 +113,12 @@ public unsafe class RtpTests
             rtp.NotifyFrameRateChanged(12);
             Assert.Equal("frameRate 12", raised[1]);
 
-            rtp.Dispose();
+            rtp.Stop();
             rtp.NotifyFrameRateChanged(13);
             Assert.Equal(2, raised.Count);
+            Thread process = ThreadOf(rtp, "processThread");
+            WaitFor(() => !process.IsAlive);
+            rtp.Dispose();
         }
     }
 

@@ -8,8 +8,7 @@ namespace AppSharingClasses
         /// </summary>
         private unsafe void Destroy()
         {
-            // Stop only clears the native pending flag; the loops exit on running after their
-            // current sleep.
+            // The loops exit on running after their current sleep.
             running = false;
             processThread?.Join();
             decodeThread?.Join();

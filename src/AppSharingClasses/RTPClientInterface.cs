@@ -179,6 +179,7 @@ namespace AppSharingClasses
 
         public unsafe void Stop()
         {
+            running = false;
             Module1.ResetPendingFlag(channel);
         }
 
