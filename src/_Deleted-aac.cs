@@ -71,6 +71,10 @@ public unsafe class WindowCapture : IDisposable
             Module1.b(BufferDc);
         if (BitmapHandle != null)
             Module1.b((void*)BitmapHandle);
+        if (SourceBufferDc != null)
+            Module1.b(SourceBufferDc);
+        foreach (DictionaryEntry entry in HandleBitmaps)
+            Module1.a((NativeDrawContext*)((IntPtr)entry.Key).ToPointer(), (NativeDc*)((IntPtr)entry.Value).ToPointer());
     }
 
     public void UpdateWindowList(List<IntPtr> windows)
@@ -114,17 +118,21 @@ public unsafe class WindowCapture : IDisposable
     }
 
     /// <summary>
-    /// The old bitmap and buffer DC are freed before new ones are made; the logged size is the
-    /// stored Width/Height, which UpdateBounds sets before calling here.
+    /// The old buffer DC, then the bitmap it holds selected, are freed before new ones are made
+    /// from a screen DC of its own, since SelectBitmap has released ScreenDc once construction
+    /// ends; the logged size is the stored Width/Height, which UpdateBounds sets before calling
+    /// here.
     /// </summary>
     public void Resize(double width, double height)
     {
-        Module1.b((void*)BitmapHandle);
         if (BufferDc != null)
             Module1.b(BufferDc);
-        BufferDc = Module1.a(ScreenDc);
+        Module1.b((void*)BitmapHandle);
+        NativeDc* screenDc = Module1.c((NativeDrawContext*)null);
+        BufferDc = Module1.a(screenDc);
         Console.WriteLine("Creating new bitmap with width: " + Width + ", height : " + Height);
-        NativeBitmap* bitmap = Module1.a(ScreenDc, (int)width, (int)height);
+        NativeBitmap* bitmap = Module1.a(screenDc, (int)width, (int)height);
+        Module1.a((NativeDrawContext*)null, screenDc);
         BitmapHandle = bitmap;
         if (bitmap == null)
             Console.WriteLine("hBitmap is now null");

@@ -29,6 +29,8 @@ internal partial class Module1
     //   icon     int width at 0, int height at 4, the image from 8.
     private static readonly HashSet<IntPtr> monochromeBitmaps = new HashSet<IntPtr>();
 
+    private static readonly HashSet<IntPtr> liveDcs = new HashSet<IntPtr>();
+
     private static readonly Dictionary<int, IntPtr> stockCursors = new Dictionary<int, IntPtr>();
 
     private static readonly Dictionary<string, IntPtr> modules = new Dictionary<string, IntPtr>();
@@ -127,7 +129,23 @@ internal partial class Module1
         dc[0] = width;
         dc[1] = height;
         *(void**)(dc + 2) = null;
+        lock (liveDcs)
+            liveDcs.Add((IntPtr)dc);
         return (NativeDc*)dc;
+    }
+
+    private static unsafe bool IsLive(NativeDc* dc)
+    {
+        lock (liveDcs)
+            return liveDcs.Contains((IntPtr)dc);
+    }
+
+    private static unsafe int DeleteDc(NativeDc* dc)
+    {
+        lock (liveDcs)
+            liveDcs.Remove((IntPtr)dc);
+        ReleaseBlock(dc);
+        return 1;
     }
 
     /// <summary>
@@ -154,8 +172,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int a(NativeDrawContext* window, NativeDc* dc)
     {
-        ReleaseBlock(dc);
-        return 1;
+        return DeleteDc(dc);
     }
 
     /// <summary>
@@ -163,7 +180,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe NativeDc* a(NativeDc* dc)
     {
-        return NewDc(1, 1);
+        return IsLive(dc) ? NewDc(1, 1) : null;
     }
 
     /// <summary>
@@ -171,8 +188,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int b(NativeDc* dc)
     {
-        ReleaseBlock(dc);
-        return 1;
+        return DeleteDc(dc);
     }
 
     private static unsafe int* NewBitmap(int width, int height, int bitsSize)
@@ -202,7 +218,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe NativeBitmap* a(NativeDc* dc, int width, int height)
     {
-        return (NativeBitmap*)NewBitmap(width, height, width * height * 4);
+        return IsLive(dc) ? (NativeBitmap*)NewBitmap(width, height, width * height * 4) : null;
     }
 
     /// <summary>

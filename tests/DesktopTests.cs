@@ -63,6 +63,7 @@ public unsafe class DesktopTests : IDisposable
             Assert.Equal(0x123456, ((int*)capture.BitmapHandle)[2]);
             bounds[3] = 100;
             capture.UpdateBounds();
+            Assert.True(capture.BufferDc != null && capture.BitmapHandle != null);
             Assert.Equal(new[] { 320, 100, 0 }, new[] { capture.Width, ((int*)capture.BitmapHandle)[1], ((int*)capture.BitmapHandle)[2] });
         }
     }
