@@ -524,10 +524,7 @@ public class PropertyBagEventArgs : EventArgs, IDisposable
 
 		public ChannelMessage()
 		{
-			// The read and the increment are two separate steps, so two messages constructed at
-			// the same time can get the same Id.
-			this.id = nextId;
-			System.Threading.Interlocked.Increment(ref nextId);
+			this.id = System.Threading.Interlocked.Increment(ref nextId) - 1;
 		}
 
 		static ChannelMessage()
@@ -555,9 +552,10 @@ public class PropertyBagEventArgs : EventArgs, IDisposable
         protected System.Collections.Generic.LinkedList<string> lines;
         
 		/// <summary>
-		/// A lazy singleton with no locking, so calls from two threads at once could create two
-		/// loggers. It keeps at most 2000 lines in memory.
+		/// A lazy singleton, locked so that calls from two threads at once create one logger. It
+		/// keeps at most 2000 lines in memory.
 		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public static FileLogger GetInstance()
 		{
 			if (instance == null)
@@ -603,8 +601,8 @@ public class PropertyBagEventArgs : EventArgs, IDisposable
 			{
 			try
 			{
-				FileStream fs = new FileStream(logPath, FileMode.Create, FileAccess.Write);
-				
+				using (FileStream fs = new FileStream(logPath, FileMode.Create, FileAccess.Write))
+				{
 				foreach(string message in lines)
 				{
 					fs.Write(System.Text.Encoding.UTF8.GetBytes(message), 0, System.Text.Encoding.UTF8.GetByteCount(message));
@@ -613,6 +611,7 @@ public class PropertyBagEventArgs : EventArgs, IDisposable
 				fs.Flush();
 				fs.Close();
 				return true;
+				}
 			}
 			catch (Exception ex)
 			{
