@@ -287,7 +287,8 @@ public class AnalyticsSender
 	
 	/// <summary>
 	/// Serializes o with protobuf-net and posts it asynchronously. Only the continuation sees the
-	/// result, so this method never blocks or throws because of the response.
+	/// result, so this method never blocks or throws because of the response; the client is
+	/// disposed once the continuation has run.
 	/// </summary>
 	public void SendEvent(object o)
 	{
@@ -308,7 +309,7 @@ public class AnalyticsSender
 		
 		System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> task = client.PostAsync(AppSharingSettings.Properties.Settings.Default.AnalyticsUrl, content);
 		System.Action<System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage>> callback = HandleResponse;
-		task.ContinueWith(callback);
+		task.ContinueWith(callback).ContinueWith(done => client.Dispose());
 	}
 
 	 /// <summary>
