@@ -1,94 +1,115 @@
 using System;
 
-/// <summary>
-/// The analytics events the library reports. Despite its name this is an enum: each value names
-/// the call that reports it.
-/// </summary>
-public enum AnalyticsEventArgs
+public partial class AnalyticsReporter : AnalyticsListener
 {
-    /// <summary>RTPClientInterface.RequestKeyFrame sent a key frame request.</summary>
-    KeyFrameRequested,
-    /// <summary>VideoEncoder.SetBitrate.</summary>
-    BitrateSet = 74,
-    /// <summary>VideoEncoder.SetFrameRate.</summary>
-    FrameRateSet = 75,
-    /// <summary>VideoEncoder.ForceKeyFrame for a throughput-critical key frame.</summary>
-    KeyFrameForced = 80
-}
+	public static readonly AnalyticsReporter Instance = new AnalyticsReporter();
 
-/// <summary>
-/// What AnalyticsSender calls back when a post finishes.
-/// </summary>
-public interface AnalyticsListener
-{
-    void OnRequestSucceeded();
+	private IAnalyticsObserver observer;
 
-    void OnRequestFailed();
-}
+	private System.Collections.Generic.List<Analytics.EventRecord> pendingEvents;
+	private bool sending;
 
-/// <summary>
-/// Told by AnalyticsReporter how each send ended.
-/// </summary>
-public interface IAnalyticsObserver
-{
-    void AnalyticsRequestSuccessful();
+	public AnalyticsReporter() : base()
+	{
+		sending = false;
+		pendingEvents = new System.Collections.Generic.List<Analytics.EventRecord>();
+		
+		var timer = new System.Timers.Timer();
+		// Every 300000 ms (5 minutes) the timer calls g() on the shared Instance, not on this
+		// object. The timer fires on a thread-pool thread.
+		timer.Elapsed += new System.Timers.ElapsedEventHandler(AnalyticsReporter.OnTimerElapsed);
+			
+		timer.Interval = 300000;
+        timer.Enabled = true;
+	}
+	
+	public void Report(AnalyticsEventArgs eventArgs)
+	{
+		this.a(eventArgs, null);
+	}
+	
+	public static void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
+	{
+		Instance.g();
+	}
+	
+	/// <summary>
+	/// Replaces the queue's events, which were just sent, by those recorded during the send,
+	/// starts a fresh pending list, and then persists.
+	/// </summary>
+	public virtual void OnRequestSucceeded()
+	{
+		Console.WriteLine("analytics request succeeded");
 
-    void AnalyticsRequestFailed();
-}
+		EventQueue queue = EventQueue.Instance;
+		queue.Events = pendingEvents;
+		
+		pendingEvents = new System.Collections.Generic.List<Analytics.EventRecord>();
+		queue.Persist();
+		
+		// Clearing this flag lets the next send go ahead. Both the success path and the failure
+		// path clear it.
+		sending = false;
+		
+		IAnalyticsObserver currentObserver = Observer;
+		if (currentObserver != null)
+		{
+			currentObserver.AnalyticsRequestSuccessful();
+		}
+	}
+	
+	/// <summary>
+	/// Pending events are kept as they are, so the next send can retry them. Only the queue is
+	/// persisted.
+	/// </summary>
+	public virtual void OnRequestFailed()
+	{
+		Console.WriteLine("analytics request failed!");
+		sending = false;
+		
+		EventQueue.Instance.Persist();
+		
+		IAnalyticsObserver currentObserver = Observer;
+		if (currentObserver != null)
+		{
+			currentObserver.AnalyticsRequestFailed();
+		}
+	}
 
-public partial class AnalyticsReporter
-{
-    /// <summary>
-    /// Records one event. While a send is under way the queue's list is the one being sent, and a
-    /// success replaces it, so the event waits in pendingEvents instead. The second argument is
-    /// not read.
-    /// </summary>
-    private void a(AnalyticsEventArgs eventArgs, object data)
-    {
-        Analytics.EventRecord record = new Analytics.EventRecord();
-        record.Event = eventArgs;
-        record.UserId = this.GetUserId();
-        record.Time = this.GetUnixTime();
-        record.SessionId = EventQueue.Instance.SessionId;
+	public IAnalyticsObserver Observer
+	{
+		get
+		{
+			return observer;
+		}
 
-        if (sending)
-        {
-            pendingEvents.Add(record);
-        }
-        else
-        {
-            EventQueue.Instance.Events.Add(record);
-        }
-    }
+		set
+		{
+			observer = value;
+		}
+	}
 
-    /// <summary>
-    /// Sends every unsent event in one batch, unless a send is already under way. Events that
-    /// waited in pendingEvents during an earlier, failed send join the queue first.
-    /// </summary>
-    private void g()
-    {
-        if (sending)
-        {
-            return;
-        }
-        sending = true;
+	private string GetUserId()
+	{
+		AppSharingSettings.Properties.Settings settings = AppSharingSettings.Properties.Settings.Default;
+		if (settings.Username != null)
+		{
+			return settings.Username;
+		}
+		return this.h();
+	}
 
-        EventQueue queue = EventQueue.Instance;
-        queue.Events.AddRange(pendingEvents);
-        pendingEvents = new System.Collections.Generic.List<Analytics.EventRecord>();
+	/// <summary>
+	/// Whole seconds since the Unix epoch in UTC. The fraction is dropped; for example, 1.7 seconds
+	/// past a second becomes that second.
+	/// </summary>
+	private double GetUnixTime()
+	{
+		DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		TimeSpan elapsed = (DateTime.UtcNow - epoch);
+		return Math.Floor(elapsed.TotalSeconds);
+	}
 
-        Analytics.EventRecordBatch batch = new Analytics.EventRecordBatch();
-        batch.Events = queue.Events;
 
-        AnalyticsSender.Listener = this;
-        new AnalyticsSender().SendEvent(batch);
-    }
 
-    /// <summary>
-    /// The user id when no Username is set: the name of the user logged on to this machine.
-    /// </summary>
-    private string h()
-    {
-        return Environment.UserName;
-    }
 }

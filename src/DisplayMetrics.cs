@@ -3,45 +3,102 @@ using System.Windows;
 
 public partial class DisplayMetrics
 {
-    /// <summary>
-    /// The DPI scale (LOGPIXELSX of the screen over 96), computed on the first call and kept in
-    /// ScaleFactor.
-    /// </summary>
-    private static unsafe double b()
-    {
-        if (ScaleFactor == -1)
+	/// <summary>
+	/// -1 means the scale factor has not been computed yet.
+	/// </summary>
+	public static double ScaleFactor = -1;
+    
+
+        /// <summary>Convert pixel count to a logical measure, depending on dpi</summary>
+        public unsafe static int ScaleRect(NativeDrawContext* a_context, NativeRect* a_r)
         {
-            NativeDc* screen = Module1.c((NativeDrawContext*)null);
-            ScaleFactor = Module1.GetDeviceCaps(screen, 88) / 96.0;
-            Module1.a((NativeDrawContext*)null, screen);
+            int result = Module1.a(a_context, a_r);
+            int* values = (int*)a_r;
+            
+            values[3] = (int)(values[3] / b());
+            values[1] = (int)(values[1] / b());
+            values[0] = (int)(values[0] / b());
+            values[2] = (int)(values[2] / b());
+            
+            return result;
         }
-        return ScaleFactor;
-    }
 
-    /// <summary>
-    /// The monitor's rectangle, scaled when osRelative the way GetWidth scales.
-    /// </summary>
-    private static unsafe Rect a(IntPtr a_monitorHandle, bool a_osRelative)
-    {
-        // MONITORINFO, 40 bytes: cbSize, then rcMonitor (left, top, right, bottom) from offset 4.
-        int* info = stackalloc int[10];
-        info[0] = 40;
-        Module1.GetMonitorInfo(a_monitorHandle, info);
-        double scale = a_osRelative ? b() : 1.0;
-        int left = (int)(scale * info[1]);
-        int top = (int)(scale * info[2]);
-        return new Rect(left, top, (int)(scale * info[3]) - left, (int)(scale * info[4]) - top);
-    }
 
-    /// <summary>
-    /// The handle of the cursor the screen shows now.
-    /// </summary>
-    internal static unsafe NativeCursorInfo* c()
-    {
-        // CURSORINFO, 24 bytes: cbSize, flags, then the cursor handle at offset 8.
-        byte* info = stackalloc byte[24];
-        *(int*)info = 24;
-        Module1.GetCursorInfo(info);
-        return *(NativeCursorInfo**)(info + 8);
-    }
+     public static Rect GetMonitorRect(IntPtr a_monitorHandle)
+     {
+         return a(a_monitorHandle, true);
+     }
+     
+          /// <summary>
+        /// Gets the size of the primary monitor.
+        /// </summary>
+        public static Rect GetPrimaryRect()
+        {
+            return GetScreenRect(true);
+        }
+        
+                /// <summary>
+        /// Gets the rectangle of the primary screen.
+        /// </summary>
+        /// <returns>
+        /// rectangle or Rect.Empty
+        ///  </returns>
+        public static Rect GetScreenRect(bool a_osRelative)
+        {
+            int width, height;
+            if (a_osRelative == true)
+            {
+
+                width = GetWidth(true);
+                height = GetHeight(true);
+            }
+            else
+            {
+                width = GetWidth(false);
+                height = GetHeight(false);
+            }
+
+
+            // Rect.Empty is returned only when a width or height is negative. A zero size still
+            // produces a rectangle.
+            if (width >= 0 && height >= 0)
+            {
+                Rect result = new Rect(0.0, 0.0, width, height);
+                return result;
+            }
+            return Rect.Empty;
+        }
+     
+     public static int GetWidth(bool a_osRelative)
+	 {
+	     if (a_osRelative == true)
+	     {
+	         double metric = Module1.c(0);
+	         // Multiplies by the scale, then truncates. For example, a metric of 1280 at scale 1.5
+	         // gives 1920.
+	         return (int)(b() * metric);
+	     }
+	     else
+	     {
+	         return Module1.c(0);
+	     }
+	 }
+	
+	public static int GetHeight(bool a_osRelative)
+	{
+	    if (a_osRelative == true)
+	    {
+	        double metric = Module1.c(1);
+	        return (int)(b() * metric);
+	    }
+	    else
+	    {
+	        return Module1.c(1);
+	    }
+	}
+	
+     public static void SetDpiAware()
+     {
+     	Module1.b(1);
+	 }
 }
