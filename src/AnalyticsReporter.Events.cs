@@ -43,7 +43,7 @@ public partial class AnalyticsReporter
     /// success replaces it, so the event waits in pendingEvents instead. The second argument is
     /// not read.
     /// </summary>
-    private void a(AnalyticsEventArgs eventArgs, object data)
+    private void Record(AnalyticsEventArgs eventArgs, object data)
     {
         Analytics.EventRecord record = new Analytics.EventRecord();
         record.Event = eventArgs;
@@ -65,7 +65,7 @@ public partial class AnalyticsReporter
     /// Sends every unsent event in one batch, unless a send is already under way. Events that
     /// waited in pendingEvents during an earlier, failed send join the queue first.
     /// </summary>
-    private void g()
+    private void SendEvents()
     {
         if (sending)
         {
@@ -87,7 +87,7 @@ public partial class AnalyticsReporter
     /// <summary>
     /// The user id when no Username is set: the name of the user logged on to this machine.
     /// </summary>
-    private string h()
+    private string GetMachineUserName()
     {
         return Environment.UserName;
     }

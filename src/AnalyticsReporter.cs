@@ -15,7 +15,7 @@ public partial class AnalyticsReporter : AnalyticsListener
 		pendingEvents = new System.Collections.Generic.List<Analytics.EventRecord>();
 		
 		var timer = new System.Timers.Timer();
-		// Every 300000 ms (5 minutes) the timer calls g() on the shared Instance, not on this
+		// Every 300000 ms (5 minutes) the timer calls SendEvents() on the shared Instance, not on this
 		// object. The timer fires on a thread-pool thread.
 		timer.Elapsed += new System.Timers.ElapsedEventHandler(AnalyticsReporter.OnTimerElapsed);
 			
@@ -25,12 +25,12 @@ public partial class AnalyticsReporter : AnalyticsListener
 	
 	public void Report(AnalyticsEventArgs eventArgs)
 	{
-		this.a(eventArgs, null);
+		this.Record(eventArgs, null);
 	}
 	
 	public static void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
 	{
-		Instance.g();
+		Instance.SendEvents();
 	}
 	
 	/// <summary>
@@ -96,7 +96,7 @@ public partial class AnalyticsReporter : AnalyticsListener
 		{
 			return settings.Username;
 		}
-		return this.h();
+		return this.GetMachineUserName();
 	}
 
 	/// <summary>

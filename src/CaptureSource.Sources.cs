@@ -8,7 +8,7 @@ public partial class CaptureSource
 
     /// <summary>
     /// One source per monitor of the desktop, in the desktop's order: Bounds is the monitor's
-    /// rectangle as GetMonitorRect gives it, NativeOwner a native copy of its rectangle.
+    /// rectangle as GetMonitorRect gives it, NativeBounds a native copy of its rectangle.
     /// </summary>
     public static unsafe List<CaptureSource> GetCaptureSources()
     {
@@ -16,8 +16,8 @@ public partial class CaptureSource
         MonitorEnumProc callback = (monitor, dc, rect, data) =>
         {
             CaptureSource source = new CaptureSource();
-            source.NativeOwner = (NativeRect*)Module1.a(16u);
-            Buffer.MemoryCopy(rect, source.NativeOwner, 16, 16);
+            source.NativeBounds = (NativeRect*)Module1.a(16u);
+            Buffer.MemoryCopy(rect, source.NativeBounds, 16, 16);
             source.Bounds = DisplayMetrics.GetMonitorRect(monitor);
             source.Index = sources.Count;
             sources.Add(source);

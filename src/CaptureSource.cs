@@ -12,7 +12,7 @@ public partial class CaptureSource : IDisposable
 
     public Rect Bounds;
 
-    public unsafe NativeRect* NativeOwner;
+    public unsafe NativeRect* NativeBounds;
 
     public int Index;
 

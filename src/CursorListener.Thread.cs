@@ -10,7 +10,7 @@ public partial class CursorListener
     /// lastCursor, hands its converted image to the sink. The mask goes to the start of buffer, the
     /// colour pixels (up to 64 x 64) 2048 bytes in.
     /// </summary>
-    private unsafe void a()
+    private unsafe void PollCursor()
     {
         // ICONINFO (hotspot at 4 and 8, mask bitmap at 16, colour bitmap at 24) and BITMAP
         // (bmWidth at 4, bmHeight at 8, bmWidthBytes at 12).
@@ -18,7 +18,7 @@ public partial class CursorListener
         byte* bitmapInfo = stackalloc byte[32];
         while (running)
         {
-            currentCursor = DisplayMetrics.c();
+            currentCursor = DisplayMetrics.GetCurrentCursor();
             if (currentCursor != lastCursor)
             {
                 lastCursor = currentCursor;

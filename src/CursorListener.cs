@@ -13,7 +13,7 @@ using System.Windows;
         private ValueType hotspot;
 
         private bool running;
-        private unsafe NativeCursorInfo* arrowCursor;
+        private unsafe NativeCursorInfo* iBeamCursor;
         private unsafe NativeCursorInfo* currentCursor;
 
         public unsafe CursorListener(ICursorSink a_sink)
@@ -30,12 +30,12 @@ using System.Windows;
             
 
             this.sink = a_sink;
-            this.thread = new Thread(new ThreadStart(this.a));
+            this.thread = new Thread(new ThreadStart(this.PollCursor));
             this.running = true;
             // 32513 is the standard Win32 IDC_IBEAM resource id, and it is loaded with no module
             // handle.
-            this.arrowCursor = Module1.a(0, 32513);
-            this.currentCursor = DisplayMetrics.c();
+            this.iBeamCursor = Module1.a(0, 32513);
+            this.currentCursor = DisplayMetrics.GetCurrentCursor();
             this.thread.Start();
         }
 

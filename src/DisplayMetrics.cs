@@ -15,10 +15,10 @@ public partial class DisplayMetrics
             int result = Module1.a(a_context, a_r);
             int* values = (int*)a_r;
             
-            values[3] = (int)(values[3] / b());
-            values[1] = (int)(values[1] / b());
-            values[0] = (int)(values[0] / b());
-            values[2] = (int)(values[2] / b());
+            values[3] = (int)(values[3] / GetScaleFactor());
+            values[1] = (int)(values[1] / GetScaleFactor());
+            values[0] = (int)(values[0] / GetScaleFactor());
+            values[2] = (int)(values[2] / GetScaleFactor());
             
             return result;
         }
@@ -26,7 +26,7 @@ public partial class DisplayMetrics
 
      public static Rect GetMonitorRect(IntPtr a_monitorHandle)
      {
-         return a(a_monitorHandle, true);
+         return GetMonitorRect(a_monitorHandle, true);
      }
      
           /// <summary>
@@ -76,7 +76,7 @@ public partial class DisplayMetrics
 	         double metric = Module1.c(0);
 	         // Multiplies by the scale, then truncates. For example, a metric of 1280 at scale 1.5
 	         // gives 1920.
-	         return (int)(b() * metric);
+	         return (int)(GetScaleFactor() * metric);
 	     }
 	     else
 	     {
@@ -89,7 +89,7 @@ public partial class DisplayMetrics
 	    if (a_osRelative == true)
 	    {
 	        double metric = Module1.c(1);
-	        return (int)(b() * metric);
+	        return (int)(GetScaleFactor() * metric);
 	    }
 	    else
 	    {

@@ -14,12 +14,12 @@ using AppSharingClasses;
 /// </summary>
 public class VideoEncoder
 {
-    private unsafe NativeEncoder* ve;
+    private unsafe NativeEncoder* nativeEncoder;
     private bool threadStarted;
     private unsafe byte* m_rawBuffer;
     private int width, m_startTick;
 
-    public static event EventHandler _Deleted;
+    public static event EventHandler KeyFrameRequestReceived;
     private static EventHandler keyFrameRequested;
 
     protected static void OnKeyFrameRequested(object sender, EventArgs e)
@@ -27,20 +27,20 @@ public class VideoEncoder
         EventHandler handler = keyFrameRequested;
         if (handler != null) handler(sender, e);
     }
-    protected static void OnDeleted(object sender, EventArgs e)
+    protected static void OnKeyFrameRequestReceived(object sender, EventArgs e)
     {
-        EventHandler handler = _Deleted;
+        EventHandler handler = KeyFrameRequestReceived;
         if (handler != null) handler(sender, e);
     }
     private unsafe void EncoderThreadMain()
     {
         Console.WriteLine("EncoderThreadMain begin");
-        while (*(byte*)ve != 0)
+        while (*(byte*)nativeEncoder != 0)
         {
-            Module1.g(ve);
+            Module1.g(nativeEncoder);
             // The sleep interval between encode steps comes from the native encoder, in
             // milliseconds.
-            Thread.Sleep((int)Module1.f(ve));
+            Thread.Sleep((int)Module1.f(nativeEncoder));
         }
         Console.WriteLine("Exiting VideoEncoderInterface::EncoderThreadMain");
     }
@@ -50,7 +50,7 @@ public class VideoEncoder
 
     public unsafe void Stop()
     {
-        Module1.e(ve);
+        Module1.e(nativeEncoder);
         // An unstarted thread cannot be joined. A running one gets 500 ms to see the stop flag
         // before it is aborted.
         if (thread.ThreadState != System.Threading.ThreadState.Unstarted)
@@ -70,16 +70,16 @@ public class VideoEncoder
     {
         rtpClientList = clients;
         NativeEncoder* memory = (NativeEncoder*)Module1.AllocateMemory(64u);
-        ve = Module1.CreateEncoder(memory, this, capture);
+        nativeEncoder = Module1.CreateEncoder(memory, this, capture);
         thread = new Thread(EncoderThreadMain);
     }
 
     public unsafe void RequestKeyFrame()
     {
         Console.WriteLine("VideoEncoderInterface:: received key frame request");
-        Module1.h(ve);
+        Module1.h(nativeEncoder);
 
-        EventHandler handler = _Deleted;
+        EventHandler handler = KeyFrameRequestReceived;
         if (handler != null) handler(this, new EventArgs());
 
         // The encoder thread starts on the first key frame request only, and that moment is the
@@ -99,27 +99,27 @@ public class VideoEncoder
         if (throughputCritical)
             AnalyticsReporter.Instance.Report((AnalyticsEventArgs)80);
 
-        Module1.h(ve);
+        Module1.h(nativeEncoder);
     }
 
     public unsafe int GetFrameCount()
     {
-        return Module1.b(ve);
+        return Module1.b(nativeEncoder);
     }
 
-    public unsafe void SetBitrate(double q)
+    public unsafe void SetBitrate(double bitrate)
     {
         AnalyticsReporter.Instance.Report((AnalyticsEventArgs)74);
-        Module1.b(ve, q);
+        Module1.b(nativeEncoder, bitrate);
     }
-    public unsafe void SetFrameRate(double q)
+    public unsafe void SetFrameRate(double frameRate)
     {
         AnalyticsReporter.Instance.Report((AnalyticsEventArgs)75);
-        Module1.a(ve, q);
+        Module1.a(nativeEncoder, frameRate);
     }
-    public unsafe void SetQuality(int br)
+    public unsafe void SetQuality(int quality)
     {
-        Module1.a(ve, (double)br, 0);
+        Module1.a(nativeEncoder, (double)quality, 0);
     }
     public void NotifyClients(int hz)
     {
@@ -144,6 +144,6 @@ public class VideoEncoder
 
     public unsafe void SetEnabled(bool enabled)
     {
-        Module1.a(ve, enabled);
+        Module1.a(nativeEncoder, enabled);
     }
 }

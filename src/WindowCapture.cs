@@ -62,7 +62,7 @@ public unsafe class WindowCapture : IDisposable
     }
 
     /// <summary>
-    /// Only called from Dispose2 with bDisposing true; there is no finalizer, so native handles
+    /// Only called from Dispose with disposing true; there is no finalizer, so native handles
     /// leak unless Dispose is called.
     /// </summary>
     void DisposeNative()
@@ -143,7 +143,7 @@ public unsafe class WindowCapture : IDisposable
     public void UpdateBounds()
     {
         if (UseDefaultBounds != 0)
-            SourceBounds = Source.NativeOwner;
+            SourceBounds = Source.NativeBounds;
         else
             Module1.a(WindowHandle, SourceBounds);
 
@@ -190,15 +190,15 @@ public unsafe class WindowCapture : IDisposable
             Module1.a(WindowHandle, SourceDc);
     }
 
-    protected virtual void Dispose2(bool bDisposing)
+    protected virtual void Dispose(bool disposing)
     {
-        if (bDisposing)
+        if (disposing)
             DisposeNative();
     }
 
     public void Dispose()
     {
-        Dispose2(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 }

@@ -38,7 +38,7 @@ public unsafe class DesktopTests : IDisposable
         Assert.Equal(new Rect(0, 0, 1280, 800), DisplayMetrics.GetScreenRect(false));
         CaptureSource second = CaptureSource.GetCaptureSources()[1];
         Assert.Equal(new Rect(1920, 0, 1920, 1200), second.Bounds);
-        Assert.Equal(new[] { 1280, 0, 2560, 800 }, ReadRect(second.NativeOwner));
+        Assert.Equal(new[] { 1280, 0, 2560, 800 }, ReadRect(second.NativeBounds));
 
         NativeRect* rect = (NativeRect*)Module1.a(16u);
         Assert.Equal(1, DisplayMetrics.ScaleRect(Module1.OpenWindow(300, 150, 900, 600), rect));
@@ -56,7 +56,7 @@ public unsafe class DesktopTests : IDisposable
         {
             Assert.Equal(new[] { 320, 200 }, new[] { *(int*)capture.BitmapHandle, ((int*)capture.BitmapHandle)[1] });
             ((int*)capture.BitmapHandle)[2] = 0x123456;
-            int* bounds = (int*)source.NativeOwner;
+            int* bounds = (int*)source.NativeBounds;
             bounds[0] += 50;
             bounds[2] += 50;
             capture.UpdateBounds();

@@ -18,11 +18,11 @@ namespace AppSharingClasses
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null) handler(sender, e);
         }
-        public static event BuddyEventHandler _Deleted;
+        public static event BuddyEventHandler SharingChanged;
 
-        protected static void OnDeleted(object sender, EventArgs e)
+        protected static void OnSharingChanged(object sender, EventArgs e)
         {
-            BuddyEventHandler handler = _Deleted;
+            BuddyEventHandler handler = SharingChanged;
             if (handler != null) handler(sender, e);
         }
 
@@ -52,11 +52,11 @@ namespace AppSharingClasses
         public bool IsSharing // True if the buddy is sharing with you
         {
             get { return _isSharing; }
-            // Every sharing change also raises the static _Deleted event, so all listeners hear
+            // Every sharing change also raises the static SharingChanged event, so all listeners hear
             // about any buddy's change, with this buddy as the sender.
             set { _isSharing = value; 
                 OnPropertyChanged(this,new PropertyChangedEventArgs("IsSharing"));
-                OnDeleted(this, EventArgs.Empty);
+                OnSharingChanged(this, EventArgs.Empty);
             }
         }
 
