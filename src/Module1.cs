@@ -7,24 +7,24 @@ using AppSharingClasses;
 
 internal partial class Module1
 {
-    internal static unsafe NativeBlock* AllocateBlock(NativeAllocator* ctd, uint cte)
+    internal static unsafe NativeBlock* AllocateBlock(NativeAllocator* allocator, uint count)
     {
-        void* ctf = null;
-        if (cte != 0)
+        void* block = null;
+        if (count != 0)
         {
             // 178956970 is the largest count whose byte size still fits in a 32-bit uint.
             // 178956970 * 24 = 4,294,967,280, while 178956971 * 24 would wrap past 4,294,967,295
             // and allocate a tiny block. Larger counts go through o() and return null. A count of
             // zero skips allocation and returns null without calling o().
-            if (cte > 178956970)
+            if (count > 178956970)
             {
                 o();
                 return null;
             }
             // Each element takes 24 bytes, so a count of 3 requests 72 bytes. The multiply is
             // unchecked, so the cap above must stay in step with this element size.
-            ctf = b(cte * 24);
-            if (ctf == null)
+            block = b(count * 24);
+            if (block == null)
             {
                 // A failed allocation is reported the same way as an oversized count: o() is
                 // called and null is returned.
@@ -32,110 +32,108 @@ internal partial class Module1
                 return null;
             }
         }
-        return (NativeBlock*)ctf;
+        return (NativeBlock*)block;
     }
 
     /// <summary>
     /// This must match the cap in AllocateBlock and AllocateBlockAt (uint.MaxValue / 24, rounded
     /// down), or callers could ask for counts that overflow there.
     /// </summary>
-    internal static unsafe uint MaxElementCount(NativeAllocator* ctd)
+    internal static unsafe uint MaxElementCount(NativeAllocator* allocator)
     {
         return 178956970u;
     }
 
-    internal static unsafe uint MaxElementCountAlt(NativeAllocator* ctd)
+    internal static unsafe uint MaxElementCountAlt(NativeAllocator* allocator)
     {
         return 178956970u;
     }
 
-    internal static unsafe NativeBlock* PassThroughBlock(NativeBlock* ctd)
+    internal static unsafe NativeBlock* PassThroughBlock(NativeBlock* block)
     {
-        return ctd;
+        return block;
     }
 
-    internal static unsafe NativeBlock* ForwardBlock(NativeBlock* ctd)
+    internal static unsafe NativeBlock* ForwardBlock(NativeBlock* block)
     {
-        return ctd;
+        return block;
     }
 
-    internal static unsafe void ResetSlot(NativeBlock* ctd, NativeBlock* cte, NativeSlot* ctf)
+    internal static unsafe void ResetSlot(NativeBlock* first, NativeBlock* last, NativeSlot* slot)
     {
     }
 
-    internal static unsafe NativeBlock* AllocateBlockAt(uint ctd, NativeBlock* cte)
+    internal static unsafe NativeBlock* AllocateBlockAt(uint count, NativeBlock* hint)
     {
-        void* ctf = null;
-        if (ctd != 0)
+        void* block = null;
+        if (count != 0)
         {
             // This is the same overflow cap as AllocateBlock. 178956970 * 24 still fits in 32
             // bits, and a zero count returns null without allocating.
-            if (ctd > 178956970)
+            if (count > 178956970)
             {
                 o();
                 return null;
             }
             // The 24-byte element size is tied to the 178956970 cap; changing one without the
             // other lets the multiply wrap.
-            ctf = b(ctd * 24);
-            if (ctf == null)
+            block = b(count * 24);
+            if (block == null)
             {
                 o();
                 return null;
             }
         }
-        return (NativeBlock*)ctf;
+        return (NativeBlock*)block;
     }
 
-    internal static unsafe NativeBlock* GetBlockSelf(NativeBlock* ctd)
+    internal static unsafe NativeBlock* GetBlockSelf(NativeBlock* block)
     {
-        return ctd;
+        return block;
     }
 
-    internal static unsafe NativeBlock* GetBlockSource(NativeBlock* ctd)
+    internal static unsafe NativeBlock* GetBlockSource(NativeBlock* block)
     {
-        return ctd;
+        return block;
     }
 
-    internal static unsafe ResultEntry CreateEntry(NativeBlock* ctd, NativeBlock* cte)
+    internal static unsafe ResultEntry CreateEntry(NativeBlock* first, NativeBlock* last)
     {
         return default(ResultEntry);
     }
 
-    internal static unsafe void InitializeEntry(NativeBlock* ctd, NativeBlock* cte, NativeSlot* ctf, ResultEntry ctg)
+    internal static unsafe void InitializeEntry(NativeBlock* first, NativeBlock* last, NativeSlot* slot, ResultEntry entry)
     {
     }
 
-    internal static unsafe NativeBlock* InitializeEntryWithDefaults(NativeBlock* ctd, NativeBlock* cte, NativeBlock* ctf, NativeSlot* ctg)
+    internal static unsafe NativeBlock* InitializeEntryWithDefaults(NativeBlock* first, NativeBlock* last, NativeBlock* destination, NativeSlot* slot)
     {
-        ResultEntry cth;
-        ResultEntry cti = default(ResultEntry);
-        cth = cti;
+        ResultEntry entry = default(ResultEntry);
         // The entry is forwarded with a zero count argument and a default ResultEntry, so callers
         // get a zero-initialised entry.
-        return a(ctd, cte, ctf, ctg, 0, cth);
+        return a(first, last, destination, slot, 0, entry);
     }
 
-    internal static unsafe void ConfigureSlot(NativeSlot* ctd, NativeBlock* cte)
+    internal static unsafe void ConfigureSlot(NativeSlot* slot, NativeBlock* block)
     {
     }
 
-    internal static unsafe NativeBlock* ReturnNullBlock(NativeBlock* ctd)
+    internal static unsafe NativeBlock* ReturnNullBlock(NativeBlock* block)
     {
         return null;
     }
 
-    internal static unsafe void AttachAllocator(NativeAllocator* ctd, NativeBlock* cte)
+    internal static unsafe void AttachAllocator(NativeAllocator* allocator, NativeBlock* block)
     {
     }
 
-    internal static unsafe void DetachAllocator(NativeAllocator* ctd, NativeBlock* cte)
+    internal static unsafe void DetachAllocator(NativeAllocator* allocator, NativeBlock* block)
     {
     }
 
-    internal static unsafe NativeBlock* PassThroughSelf(NativeBlock* ctd)
+    internal static unsafe NativeBlock* PassThroughSelf(NativeBlock* block)
     {
-        return ctd;
+        return block;
     }
 
     /// <summary>
@@ -143,265 +141,265 @@ internal partial class Module1
     /// ReleaseSessionState reads those same four fields, so a record cleared here and never filled
     /// passes zeros rather than leftover memory.
     /// </summary>
-    internal static unsafe FrameMetadata* ClearSessionState(FrameMetadata* ctd)
+    internal static unsafe FrameMetadata* ClearSessionState(FrameMetadata* metadata)
     {
-        *(short*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        *(int*)((nuint)ctd + 12) = 0;
-        *(int*)((nuint)ctd + 16) = 0;
-        return ctd;
+        *(short*)metadata = 0;
+        *(int*)((nuint)metadata + 4) = 0;
+        *(int*)((nuint)metadata + 8) = 0;
+        *(int*)((nuint)metadata + 12) = 0;
+        *(int*)((nuint)metadata + 16) = 0;
+        return metadata;
     }
 
-    internal static unsafe void ReleaseSessionState(FrameMetadata* ctd)
+    internal static unsafe void ReleaseSessionState(FrameMetadata* metadata)
     {
         // The four fields are freed in offset order but are not zeroed afterwards. Calling
         // ReleaseSessionState twice without ClearSessionState in between passes the same pointers
         // to e() again.
-        e((void*)*(int*)((nuint)ctd + 4));
-        e((void*)*(int*)((nuint)ctd + 8));
-        e((void*)*(int*)((nuint)ctd + 12));
-        e((void*)*(int*)((nuint)ctd + 16));
+        e((void*)*(int*)((nuint)metadata + 4));
+        e((void*)*(int*)((nuint)metadata + 8));
+        e((void*)*(int*)((nuint)metadata + 12));
+        e((void*)*(int*)((nuint)metadata + 16));
     }
 
-    internal static unsafe void SendPacket(PacketSender* ctd, int cte, byte ctf, uint ctg, ushort cth, byte* cti)
+    internal static unsafe void SendPacket(PacketSender* sender, int id, byte flags, uint value, ushort length, byte* data)
     {
     }
 
-    internal static unsafe void SubmitPacketRequest(PacketSender* ctd, int cte, PacketPayload* ctf)
+    internal static unsafe void SubmitPacketRequest(PacketSender* sender, int id, PacketPayload* payload)
     {
     }
 
-    internal static unsafe void CancelPacketRequest(PacketSender* ctd, int cte)
+    internal static unsafe void CancelPacketRequest(PacketSender* sender, int id)
     {
     }
 
-    internal static unsafe void SetPacketRegion(PacketSender* ctd, int cte, uint ctf, uint ctg, uint cth, uint cti)
+    internal static unsafe void SetPacketRegion(PacketSender* sender, int id, uint x, uint y, uint width, uint height)
     {
     }
 
-    internal static unsafe void SetPacketValue(PacketSender* ctd, int cte, uint ctf)
+    internal static unsafe void SetPacketValue(PacketSender* sender, int id, uint value)
     {
     }
 
-    internal static unsafe ResetRecord* ResetRecordState(ResetRecord* ctd)
+    internal static unsafe ResetRecord* ResetRecordState(ResetRecord* record)
     {
-        *(int*)ctd = -1;
-        *(sbyte*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        *(int*)((nuint)ctd + 12) = 0;
-        *(int*)((nuint)ctd + 16) = 0;
-        *(int*)((nuint)ctd + 20) = 0;
-        *(int*)((nuint)ctd + 24) = 0;
-        *(int*)((nuint)ctd + 28) = 0;
-        *(int*)((nuint)ctd + 32) = 0;
-        *(int*)((nuint)ctd + 36) = 0;
-        *(int*)((nuint)ctd + 40) = 0;
-        *(int*)((nuint)ctd + 44) = 0;
-        return ctd;
+        *(int*)record = -1;
+        *(sbyte*)((nuint)record + 4) = 0;
+        *(int*)((nuint)record + 8) = 0;
+        *(int*)((nuint)record + 12) = 0;
+        *(int*)((nuint)record + 16) = 0;
+        *(int*)((nuint)record + 20) = 0;
+        *(int*)((nuint)record + 24) = 0;
+        *(int*)((nuint)record + 28) = 0;
+        *(int*)((nuint)record + 32) = 0;
+        *(int*)((nuint)record + 36) = 0;
+        *(int*)((nuint)record + 40) = 0;
+        *(int*)((nuint)record + 44) = 0;
+        return record;
     }
 
-    internal static unsafe uint GetStatusCode(SessionContext* ctd)
+    internal static unsafe uint GetStatusCode(SessionContext* context)
     {
         // The status is stored as an int at offset 32 and returned reinterpreted as uint, so -1
         // comes back as 4294967295.
-        return (uint)(*(int*)((nuint)ctd + 32));
+        return (uint)(*(int*)((nuint)context + 32));
     }
 
-    internal static unsafe ChannelInfo GetChannelInfo(SessionContext* ctd)
+    internal static unsafe ChannelInfo GetChannelInfo(SessionContext* context)
     {
-        return a((ChannelKind)(*(int*)((nuint)ctd + 24)));
+        return a((ChannelKind)(*(int*)((nuint)context + 24)));
     }
 
-    internal static unsafe void OnNotifierTimeout(ClientNotifier* ctd, uint cte)
+    internal static unsafe void OnNotifierTimeout(ClientNotifier* notifier, uint id)
     {
     }
 
-    internal static unsafe void NotifyClientState(ClientNotifier* ctd, uint cte, byte ctf)
+    internal static unsafe void NotifyClientState(ClientNotifier* notifier, uint id, byte status)
     {
         // The word at offset 4 is a 32-bit pointer to another object whose ClientHandle sits 12
         // bytes in. The int arithmetic relies on a 32-bit process.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).NotifyStatusChanged(((int)ctf));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged(((int)status));
     }
 
-    internal static unsafe void HandleRpsiMessage(ClientNotifier* ctd, uint cte, ulong ctf)
+    internal static unsafe void HandleRpsiMessage(ClientNotifier* notifier, uint id, ulong status)
     {
         // Every picture-loss message writes this line to the console before it is forwarded.
         Console.WriteLine("Got RPSI!!!");
         // The 64-bit argument is truncated to int before forwarding, so only its low 32 bits reach
         // the client.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)ctd + 4) + 12)).NotifyStatusChanged(((int)ctf));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged(((int)status));
     }
 
-    internal static unsafe void ForwardEvent(EventRouter* ctd, uint cte, byte ctf, uint ctg)
+    internal static unsafe void ForwardEvent(EventRouter* router, uint bitrate, byte fractionLoss, uint rtt)
     {
         // The word at offset 4 of the router is taken as the ChannelState pointer. The byte and
         // uint arguments are widened or reinterpreted as int.
-        EnqueueChannelEntry((ChannelState*)(*(int*)((nuint)ctd + 4)), cte, ((int)ctf), ((int)ctg));
+        EnqueueChannelEntry((ChannelState*)(*(int*)((nuint)router + 4)), bitrate, ((int)fractionLoss), ((int)rtt));
     }
 
-    internal static unsafe int WriteBufferToTarget(WriteTarget* ctd, int cte, void* ctf, int ctg)
+    internal static unsafe int WriteBufferToTarget(WriteTarget* target, int flags, void* buffer, int length)
     {
-        // The whole buffer is handed over, and ctg is reported back as the number of bytes
-        // written. The cte argument is ignored.
-        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).SendRtp(ctf, (uint)ctg);
-        return ctg;
+        // The whole buffer is handed over, and length is reported back as the number of bytes
+        // written. The flags argument is ignored.
+        GetSessionHost((SessionHandle*)((nuint)target + 4)).SendRtp(buffer, (uint)length);
+        return length;
     }
 
-    internal static unsafe int SendBufferToTarget(WriteTarget* ctd, int cte, void* ctf, int ctg)
+    internal static unsafe int SendBufferToTarget(WriteTarget* target, int flags, void* buffer, int length)
     {
-        // This behaves exactly like WriteBufferToTarget: same call, same return value, and cte is
+        // This behaves exactly like WriteBufferToTarget: same call, same return value, and flags is
         // ignored.
-        GetSessionHost((SessionHandle*)((nuint)ctd + 4)).SendRtp(ctf, (uint)ctg);
-        return ctg;
+        GetSessionHost((SessionHandle*)((nuint)target + 4)).SendRtp(buffer, (uint)length);
+        return length;
     }
 
-    internal static unsafe void UpdateMetric(MetricSink* ctd, uint cte, uint ctf)
+    internal static unsafe void UpdateMetric(MetricSink* sink, uint id, uint value)
     {
     }
 
-    internal static unsafe int ProcessRequest(RequestProcessor* ctd, byte* cte, ushort ctf, RequestContext* ctg)
+    internal static unsafe int ProcessRequest(RequestProcessor* processor, byte* data, ushort length, RequestContext* context)
     {
         return 0;
     }
 
-    internal static unsafe void SetChannelBounds(ChannelState* ctd, int cte, int ctf, int ctg)
+    internal static unsafe void SetChannelBounds(ChannelState* channel, int first, int second, int third)
     {
-        *(int*)((nuint)ctd + 168) = cte;
-        *(int*)((nuint)ctd + 172) = ctf;
-        *(int*)((nuint)ctd + 176) = ctg;
+        *(int*)((nuint)channel + 168) = first;
+        *(int*)((nuint)channel + 172) = second;
+        *(int*)((nuint)channel + 176) = third;
     }
 
-    internal static unsafe void ResetPendingFlag(ChannelState* ctd)
+    internal static unsafe void ResetPendingFlag(ChannelState* channel)
     {
-        *(sbyte*)((nuint)ctd + 93) = 0;
+        *(sbyte*)((nuint)channel + 93) = 0;
     }
 
-    internal static unsafe void* AcquireHandle(HandleHolder* ctd, uint cte)
+    internal static unsafe void* AcquireHandle(HandleHolder* holder, uint flags)
     {
-        // Bit 0 of cte decides whether the block is freed after b() runs. The pointer is returned
+        // Bit 0 of flags decides whether the block is freed after b() runs. The pointer is returned
         // either way, so when the bit is set the caller gets back memory that has already been
         // released.
-        b(ctd);
-        if ((cte & 1u) != 0)
-            c((void*)ctd);
-        return ctd;
+        b(holder);
+        if ((flags & 1u) != 0)
+            c((void*)holder);
+        return holder;
     }
 
-    internal static unsafe void* AcquireRef(RefHolder* ctd, uint cte)
+    internal static unsafe void* AcquireRef(RefHolder* holder, uint flags)
     {
-        // This follows the same rule as AcquireHandle. a() always runs, and bit 0 of cte also
-        // frees ctd.
-        a(ctd);
-        if ((cte & 1u) != 0)
-            c((void*)ctd);
-        return ctd;
+        // This follows the same rule as AcquireHandle. a() always runs, and bit 0 of flags also
+        // frees holder.
+        a(holder);
+        if ((flags & 1u) != 0)
+            c((void*)holder);
+        return holder;
     }
 
-    internal static unsafe void SendChannelData(ChannelState* ctd, byte* cte, int ctf, RequestContext* ctg)
+    internal static unsafe void SendChannelData(ChannelState* channel, byte* data, int length, RequestContext* context)
     {
     }
 
-    internal static unsafe void EnqueueChannelEntry(ChannelState* ctd, uint cte, int ctf, int ctg)
+    internal static unsafe void EnqueueChannelEntry(ChannelState* channel, uint bitrate, int fractionLoss, int rtt)
     {
-        ChannelState* cth;
+        ChannelState* handleSlot;
         // The GCHandle slot of a ChannelState is at offset 12. Every channel call below reaches
         // its RTPClientInterface through that slot.
-        cth = (ChannelState*)((nuint)ctd + 12);
+        handleSlot = (ChannelState*)((nuint)channel + 12);
         // The bitrate is reported before the statistics.
-        GetClientTarget((ClientHandle*)cth).NotifyBitrateChanged(((int)cte));
-        GetClientTarget((ClientHandle*)cth).NotifyStatistics(ctf, ctg, c(ctd), a(ctd));
+        GetClientTarget((ClientHandle*)handleSlot).NotifyBitrateChanged(((int)bitrate));
+        GetClientTarget((ClientHandle*)handleSlot).NotifyStatistics(fractionLoss, rtt, c(channel), a(channel));
     }
 
-    internal static unsafe void SetChannelMode(ChannelState* ctd, int cte)
+    internal static unsafe void SetChannelMode(ChannelState* channel, int mode)
     {
     }
 
-    internal static unsafe void ResetTransientFlag(ChannelState* ctd)
+    internal static unsafe void ResetTransientFlag(ChannelState* channel)
     {
-        *(sbyte*)((nuint)ctd + 72) = 0;
+        *(sbyte*)((nuint)channel + 72) = 0;
     }
 
-    internal static unsafe void SetChannelActive(ChannelState* ctd, [MarshalAs(UnmanagedType.U1)] bool cte)
+    internal static unsafe void SetChannelActive(ChannelState* channel, [MarshalAs(UnmanagedType.U1)] bool report)
     {
         // Byte 95 is set once, and only while both byte 8 and byte 95 are zero. It is never
         // cleared here. Byte 92 is overwritten on every call with the client's answer.
-        if (*(byte*)((nuint)ctd + 8) == 0 && *(byte*)((nuint)ctd + 95) == 0)
-            *(sbyte*)((nuint)ctd + 95) = 1;
-        *(bool*)((nuint)ctd + 92) = GetClientTarget((ClientHandle*)((nuint)ctd + 12)).RequestKeyFrame(cte);
+        if (*(byte*)((nuint)channel + 8) == 0 && *(byte*)((nuint)channel + 95) == 0)
+            *(sbyte*)((nuint)channel + 95) = 1;
+        *(bool*)((nuint)channel + 92) = GetClientTarget((ClientHandle*)((nuint)channel + 12)).RequestKeyFrame(report);
     }
 
-    internal static unsafe void CopyChannelHeader(ChannelState* ctd, HeaderBuffer* cte, ChannelHeader* ctf)
+    internal static unsafe void CopyChannelHeader(ChannelState* channel, HeaderBuffer* buffer, ChannelHeader* header)
     {
-        *(short*)((nuint)cte + 12 + 2) = *(short*)((nuint)ctf + 24);
-        *(int*)((nuint)cte + 8) = 8;
-        *(int*)((nuint)cte + 12 + 8) = *(sbyte*)((nuint)ctf + 36);
-        *(byte*)((nuint)cte + 12) = *(byte*)((nuint)ctf + 26);
-        *(sbyte*)((nuint)cte + 12 + 6) = (sbyte)(*(byte*)((nuint)ctf + 28));
-        *(short*)((nuint)cte + 12 + 4) = (short)(*(int*)((nuint)ctf + 32));
-        *(byte*)((nuint)cte + 12 + 7) = *(byte*)((nuint)ctf + 29);
-        *(short*)((nuint)ctd + 74) = (short)(*(ushort*)((nuint)ctd + 74) + 1 & 32767);
+        *(short*)((nuint)buffer + 12 + 2) = *(short*)((nuint)header + 24);
+        *(int*)((nuint)buffer + 8) = 8;
+        *(int*)((nuint)buffer + 12 + 8) = *(sbyte*)((nuint)header + 36);
+        *(byte*)((nuint)buffer + 12) = *(byte*)((nuint)header + 26);
+        *(sbyte*)((nuint)buffer + 12 + 6) = (sbyte)(*(byte*)((nuint)header + 28));
+        *(short*)((nuint)buffer + 12 + 4) = (short)(*(int*)((nuint)header + 32));
+        *(byte*)((nuint)buffer + 12 + 7) = *(byte*)((nuint)header + 29);
+        *(short*)((nuint)channel + 74) = (short)(*(ushort*)((nuint)channel + 74) + 1 & 32767);
     }
 
-    internal static unsafe void FlushChannel(ChannelState* ctd)
+    internal static unsafe void FlushChannel(ChannelState* channel)
     {
     }
 
-    internal static unsafe void UpdateChannel(ChannelState* ctd, int cte, int ctf)
+    internal static unsafe void UpdateChannel(ChannelState* channel, int fractionLoss, int rtt)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatistics(cte, ctf, c(ctd), a(ctd));
+        GetClientTarget((ClientHandle*)((nuint)channel + 12)).NotifyStatistics(fractionLoss, rtt, c(channel), a(channel));
     }
 
-    internal static unsafe void SetChannelLevel(ChannelState* ctd, int cte)
+    internal static unsafe void SetChannelLevel(ChannelState* channel, int status)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatusChanged(cte);
+        GetClientTarget((ClientHandle*)((nuint)channel + 12)).NotifyStatusChanged(status);
     }
 
-    internal static unsafe void SubmitChannel(ChannelState* ctd, int cte)
+    internal static unsafe void SubmitChannel(ChannelState* channel, int status)
     {
-        GetClientTarget((ClientHandle*)((nuint)ctd + 12)).NotifyStatusChanged(cte);
+        GetClientTarget((ClientHandle*)((nuint)channel + 12)).NotifyStatusChanged(status);
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static unsafe ClientHandle* AllocClientHandle(ClientHandle* ctd)
+    internal static unsafe ClientHandle* AllocClientHandle(ClientHandle* handle)
     {
         // The handle starts with no target. SetClientTarget fills it in, and FreeClientHandle must
         // release it, or the handle stays allocated. The handle is stored as a 32-bit int, which
         // assumes a 32-bit process.
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)ctd = (int)ptr.ToPointer();
-        return ctd;
+        *(int*)handle = (int)ptr.ToPointer();
+        return handle;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeClientHandle(ClientHandle* ctd)
+    internal static unsafe void FreeClientHandle(ClientHandle* handle)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         // After Free the slot is zeroed, so a later GetClientTarget on this record does not reuse
         // the released handle value.
         gCHandle.Free();
-        *(int*)ctd = 0;
+        *(int*)handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe ClientHandle* SetClientTarget(ClientHandle* ctd, RTPClientInterface cte)
+    internal static unsafe ClientHandle* SetClientTarget(ClientHandle* handle, RTPClientInterface target)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         // The target is replaced in place, so the same handle value stays valid across target
         // changes.
-        gCHandle.Target = (object)cte;
-        return ctd;
+        gCHandle.Target = target;
+        return handle;
     }
 
     [SecuritySafeCritical]
-    internal static unsafe RTPClientInterface GetClientTarget(ClientHandle* ctd)
+    internal static unsafe RTPClientInterface GetClientTarget(ClientHandle* handle)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         // The cast throws InvalidCastException if the target is not an RTPClientInterface. An
         // empty target comes back as null, and the next member call on it throws.
@@ -410,156 +408,156 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static unsafe SessionHandle* AllocSessionHandle(SessionHandle* ctd)
+    internal static unsafe SessionHandle* AllocSessionHandle(SessionHandle* handle)
     {
         // This is the session-side twin of AllocClientHandle. It starts with no target and must be
         // released with FreeSessionHandle.
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)ctd = (int)ptr.ToPointer();
-        return ctd;
+        *(int*)handle = (int)ptr.ToPointer();
+        return handle;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeSessionHandle(SessionHandle* ctd)
+    internal static unsafe void FreeSessionHandle(SessionHandle* handle)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         gCHandle.Free();
-        *(int*)ctd = 0;
+        *(int*)handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe SessionHandle* SetSessionTarget(SessionHandle* ctd, SessionClient cte)
+    internal static unsafe SessionHandle* SetSessionTarget(SessionHandle* handle, SessionClient target)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
-        gCHandle.Target = (object)cte;
-        return ctd;
+        gCHandle.Target = target;
+        return handle;
     }
 
     [SecuritySafeCritical]
-    internal static unsafe SessionClient GetSessionTarget(SessionHandle* ctd)
+    internal static unsafe SessionClient GetSessionTarget(SessionHandle* handle)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         return (SessionClient)gCHandle.Target;
     }
 
     [SecuritySafeCritical]
-    internal static unsafe SessionClient GetSessionHost(SessionHandle* ctd)
+    internal static unsafe SessionClient GetSessionHost(SessionHandle* handle)
     {
-        IntPtr value = new IntPtr(*(int*)ctd);
+        IntPtr value = new IntPtr(*(int*)handle);
         GCHandle gCHandle = (GCHandle)value;
         // This is identical to GetSessionTarget. The target must be a SessionClient or the cast
         // throws.
         return (SessionClient)gCHandle.Target;
     }
 
-    internal static unsafe NativeBuffer2* AppendString(NativeBuffer2* ctd, uint cte, sbyte* ctf)
+    internal static unsafe NativeBuffer2* AppendString(NativeBuffer2* text, uint position, sbyte* characters)
     {
-        uint cth;
+        uint length;
         // An empty string gives length 0 without scanning.
-        if (*(sbyte*)ctf == 0)
+        if (*characters == 0)
         {
-            cth = 0;
+            length = 0;
         }
         else
         {
-            byte* ctg = (byte*)ctf;
+            byte* end = (byte*)characters;
             do
             {
-                ctg = ((byte*)((nuint)ctg + 1));
+                end = ((byte*)((nuint)end + 1));
             }
-            while (*(sbyte*)ctg != 0);
+            while (*(sbyte*)end != 0);
             // The length counts bytes before the terminator, so "abc" gives 3.
-            cth = ((uint)(long)((nuint)ctg - (nuint)ctf));
+            length = ((uint)(long)((nuint)end - (nuint)characters));
         }
-        return a(ctd, cte, ctf, cth);
+        return a(text, position, characters, length);
     }
 
-    internal static unsafe NativeBuffer2* GetBuilderBuffer(NativeBuffer2* ctd)
+    internal static unsafe NativeBuffer2* GetBuilderBuffer(NativeBuffer2* buffer)
     {
-        return ctd;
+        return buffer;
     }
 
     [SpecialName]
-    internal static unsafe FlagSet* CombineFlags(FlagSet* ctd, FlagSet* cte)
+    internal static unsafe FlagSet* CombineFlags(FlagSet* target, FlagSet* source)
     {
-        cry((void*)ctd, (void*)cte);
-        return ctd;
+        cry((void*)target, (void*)source);
+        return target;
     }
 
     [SpecialName]
-    internal static unsafe ByteRange* AssignByteRange(ByteRange* ctd, ByteRange* cte)
+    internal static unsafe ByteRange* AssignByteRange(ByteRange* target, ByteRange* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        a(ctd, cte);
-        return ctd;
+        *(int*)target = 0;
+        *(int*)((nuint)target + 4) = 0;
+        a(target, source);
+        return target;
     }
 
-    internal static unsafe void ClearByteRange(ByteRange* ctd)
+    internal static unsafe void ClearByteRange(ByteRange* range)
     {
     }
 
     [SpecialName]
-    internal static unsafe StringConcat* ConcatStrings(StringConcat* ctd, StringConcat* cte)
+    internal static unsafe StringConcat* ConcatStrings(StringConcat* target, StringConcat* source)
     {
-        return ctd;
+        return target;
     }
 
-    internal static unsafe void DisposeInnerWrapper(WrapperBase* ctd)
+    internal static unsafe void DisposeInnerWrapper(WrapperBase* wrapper)
     {
         // The inner wrapper is embedded 4 bytes into the outer object.
-        c((InnerWrapper*)((nuint)ctd + 4));
+        c((InnerWrapper*)((nuint)wrapper + 4));
     }
 
-    internal static unsafe void ReleaseInnerWrapper(WrapperBase* ctd)
+    internal static unsafe void ReleaseInnerWrapper(WrapperBase* wrapper)
     {
-        b((InnerWrapper*)((nuint)ctd + 4));
+        b((InnerWrapper*)((nuint)wrapper + 4));
     }
 
-    internal static unsafe void CleanupCleanupTarget(CleanupTarget* ctd)
+    internal static unsafe void CleanupCleanupTarget(CleanupTarget* target)
     {
     }
 
-    internal static unsafe void DestroyTarget(DestroyTarget* ctd)
+    internal static unsafe void DestroyTarget(DestroyTarget* target)
     {
-        a((NativeBuffer2*)ctd, true, 0u);
+        a((NativeBuffer2*)target, true, 0u);
     }
 
-    internal static unsafe void DestroyNestedTarget(NestedDestroyable* ctd)
+    internal static unsafe void DestroyNestedTarget(NestedDestroyable* target)
     {
         // The nested buffer sits 4 bytes in, and it is destroyed with the same arguments as
         // DestroyTarget.
-        a((NativeBuffer2*)((nuint)ctd + 4), true, 0u);
+        a((NativeBuffer2*)((nuint)target + 4), true, 0u);
     }
 
-    internal static unsafe WrapperInstance* CreateWrapperInstance(BasicKindSource* ctd)
+    internal static unsafe WrapperInstance* CreateWrapperInstance(BasicKindSource* source)
     {
         // 100 bytes are reserved for the instance. If a() throws, the finally block frees it. A
         // failed allocation returns null without calling a().
         BasicKindSource* ptr = (BasicKindSource*)b(100u);
-        bool ctf = false;
+        bool completed = false;
         BasicKindSource* result;
         try
         {
             if (ptr != null)
             {
-                result = a(ptr, ctd);
-                ctf = true;
+                result = a(ptr, source);
+                completed = true;
             }
             else
             {
                 result = null;
-                ctf = true;
+                completed = true;
             }
         }
         finally
         {
-            if (!ctf)
+            if (!completed)
             {
                 c((void*)ptr);
             }
@@ -567,722 +565,722 @@ internal partial class Module1
         return (WrapperInstance*)result;
     }
 
-    internal static unsafe ClassKind ClassifyBasic(BasicKindSource* ctd)
+    internal static unsafe ClassKind ClassifyBasic(BasicKindSource* source)
     {
         return ClassKind.Basic;
     }
 
-    internal static unsafe ClassKind ClassifyExtended(ExtendedKindSource* ctd)
+    internal static unsafe ClassKind ClassifyExtended(ExtendedKindSource* source)
     {
         return ClassKind.Extended;
     }
 
-    internal static unsafe ClassKind ClassifyFull(FullKindSource* ctd)
+    internal static unsafe ClassKind ClassifyFull(FullKindSource* source)
     {
         return ClassKind.Full;
     }
 
-    internal static unsafe OwnerRef* SetOwner(OwnerRef* ctd, OwnerTarget* cte)
+    internal static unsafe OwnerRef* SetOwner(OwnerRef* ownerRef, OwnerTarget* owner)
     {
-        *(int*)ctd = (int)cte;
-        return ctd;
+        *(int*)ownerRef = (int)owner;
+        return ownerRef;
     }
 
-    internal static unsafe OwnerTarget* GetOwner(OwnerRef* ctd)
+    internal static unsafe OwnerTarget* GetOwner(OwnerRef* ownerRef)
     {
-        return (OwnerTarget*)(*(int*)ctd);
+        return (OwnerTarget*)(*(int*)ownerRef);
     }
 
-    internal static unsafe void DisposeRecordVector(RecordVector* ctd)
+    internal static unsafe void DisposeRecordVector(RecordVector* vector)
     {
-        ClearRecordVector(ctd);
+        ClearRecordVector(vector);
     }
 
-    internal static unsafe void DisposePointerVector(PointerVector* ctd)
+    internal static unsafe void DisposePointerVector(PointerVector* vector)
     {
-        ClearPointerVector(ctd);
+        ClearPointerVector(vector);
     }
 
     /// <summary>
     /// The begin pointer is word 0 of the vector and the end pointer is word 4; the capacity is at
     /// 8.
     /// </summary>
-    internal static unsafe DhHandle* CopyFirstPointer(PointerVector* ctd, DhHandle* cte)
+    internal static unsafe DhHandle* CopyFirstPointer(PointerVector* vector, DhHandle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe DhHandle* CopyLastPointer(PointerVector* ctd, DhHandle* cte)
+    internal static unsafe DhHandle* CopyLastPointer(PointerVector* vector, DhHandle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
-    }
-
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsDifferentFdHandle(FdHandle* ctd, FdHandle* cte)
-    {
-        return !(*(int*)ctd == *(int*)cte);
-    }
-
-    internal static unsafe void DisposeFnRange(FnVector* ctd)
-    {
-        a(ctd);
-    }
-
-    internal static unsafe FnRef* CopyFirstFnRef(FnVector* ctd, FnRef* cte)
-    {
-        *(int*)cte = *(int*)ctd;
-        return cte;
-    }
-
-    internal static unsafe FnRef* CopyLastFnRef(FnVector* ctd, FnRef* cte)
-    {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsDifferentDhHandle(DhHandle* ctd, DhHandle* cte)
+    internal static unsafe bool IsDifferentFdHandle(FdHandle* left, FdHandle* right)
     {
-        return !(*(int*)ctd == *(int*)cte);
+        return !(*(int*)left == *(int*)right);
     }
 
-    internal static unsafe DataPointer* GetFnDataPointer(FnRef* ctd)
+    internal static unsafe void DisposeFnRange(FnVector* vector)
     {
-        return (DataPointer*)(*(int*)ctd);
+        a(vector);
     }
 
-    internal static unsafe FnRef* AdvanceFnRecord(FnRef* ctd)
+    internal static unsafe FnRef* CopyFirstFnRef(FnVector* vector, FnRef* result)
     {
-        *(int*)ctd = *(int*)ctd + 36;
-        return ctd;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsDifferentFnRef(FnRef* ctd, FnRef* cte)
+    internal static unsafe FnRef* CopyLastFnRef(FnVector* vector, FnRef* result)
     {
-        return !(*(int*)ctd == *(int*)cte);
-    }
-
-    internal static unsafe void DisposeFsVector(FsVector* ctd)
-    {
-        a(ctd);
-    }
-
-    internal static unsafe void DisposeFtVector(FtVector* ctd)
-    {
-        ClearFtVector(ctd);
-    }
-
-    internal static unsafe void DisposeF0Vector(F0Vector* ctd)
-    {
-        ClearF0Vector(ctd);
-    }
-
-    internal static unsafe void DisposeF1Vector(F1Vector* ctd)
-    {
-        a(ctd);
-    }
-
-    internal static unsafe void DisposeQueueRef(QueueRef* ctd)
-    {
-        a(ctd);
-    }
-
-    internal static unsafe void DisposeSpanVector(SpanVector* ctd)
-    {
-        a(ctd);
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsDifferentFtSlot(FtSlot* ctd, FtSlot* cte)
+    internal static unsafe bool IsDifferentDhHandle(DhHandle* left, DhHandle* right)
     {
-        return !(*(int*)ctd == *(int*)cte);
+        return !(*(int*)left == *(int*)right);
+    }
+
+    internal static unsafe DataPointer* GetFnDataPointer(FnRef* iterator)
+    {
+        return (DataPointer*)(*(int*)iterator);
+    }
+
+    internal static unsafe FnRef* AdvanceFnRecord(FnRef* iterator)
+    {
+        *(int*)iterator = *(int*)iterator + 36;
+        return iterator;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsQueueEmpty(QueueView* ctd)
+    internal static unsafe bool IsDifferentFnRef(FnRef* left, FnRef* right)
     {
-        return !(*(int*)((nuint)ctd + 60) == *(int*)((nuint)ctd + 60 + 4));
+        return !(*(int*)left == *(int*)right);
+    }
+
+    internal static unsafe void DisposeFsVector(FsVector* vector)
+    {
+        a(vector);
+    }
+
+    internal static unsafe void DisposeFtVector(FtVector* vector)
+    {
+        ClearFtVector(vector);
+    }
+
+    internal static unsafe void DisposeF0Vector(F0Vector* vector)
+    {
+        ClearF0Vector(vector);
+    }
+
+    internal static unsafe void DisposeF1Vector(F1Vector* vector)
+    {
+        a(vector);
+    }
+
+    internal static unsafe void DisposeQueueRef(QueueRef* queue)
+    {
+        a(queue);
+    }
+
+    internal static unsafe void DisposeSpanVector(SpanVector* vector)
+    {
+        a(vector);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsRingEmpty(RingView* ctd)
+    internal static unsafe bool IsDifferentFtSlot(FtSlot* left, FtSlot* right)
     {
-        return !(*(int*)((nuint)ctd + 60) == *(int*)((nuint)ctd + 60 + 4));
+        return !(*(int*)left == *(int*)right);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsPoolEmpty(PoolView* ctd)
+    internal static unsafe bool IsQueueEmpty(QueueView* view)
     {
-        return !(*(int*)((nuint)ctd + 60) == *(int*)((nuint)ctd + 60 + 4));
+        return !(*(int*)((nuint)view + 60) == *(int*)((nuint)view + 60 + 4));
     }
 
-    internal static unsafe void ReleaseCountedRefA(CountedRefA* ctd)
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsRingEmpty(RingView* view)
     {
-        c((void*)(*(int*)ctd));
+        return !(*(int*)((nuint)view + 60) == *(int*)((nuint)view + 60 + 4));
     }
 
-    internal static unsafe void ReleaseCountedRefB(CountedRefB* ctd)
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsPoolEmpty(PoolView* view)
     {
-        c((void*)(*(int*)ctd));
+        return !(*(int*)((nuint)view + 60) == *(int*)((nuint)view + 60 + 4));
     }
 
-    internal static unsafe void ReleaseRefFirst(RefFirst* ctd)
+    internal static unsafe void ReleaseCountedRefA(CountedRefA* reference)
     {
-        c((void*)(*(int*)ctd));
+        c((void*)(*(int*)reference));
     }
 
-    internal static unsafe void ReleaseRefSecond(RefSecond* ctd)
+    internal static unsafe void ReleaseCountedRefB(CountedRefB* reference)
     {
-        c((void*)(*(int*)ctd));
+        c((void*)(*(int*)reference));
     }
 
-    internal static unsafe void ReleaseAnjBuilder(AnjBuilder* ctd)
+    internal static unsafe void ReleaseRefFirst(RefFirst* reference)
     {
-        c((void*)(*(int*)ctd));
+        c((void*)(*(int*)reference));
     }
 
-    internal static unsafe AnkItem* AssignAnkItem(AnjBuilder* ctd, AnkItem* cte)
+    internal static unsafe void ReleaseRefSecond(RefSecond* reference)
     {
-        return cte;
+        c((void*)(*(int*)reference));
     }
 
-    internal static unsafe AnkItem* CopyAnkItem(AnkItem* ctd, AnkItem* cte)
+    internal static unsafe void ReleaseAnjBuilder(AnjBuilder* builder)
     {
-        return cte;
+        c((void*)(*(int*)builder));
     }
 
-    internal static unsafe InitHandle* InitHandleWithId(InitHandle* ctd, IdSource* cte, IdTag* ctf)
+    internal static unsafe AnkItem* AssignAnkItem(AnjBuilder* builder, AnkItem* item)
     {
-        *(int*)ctd = (int)cte;
-        return ctd;
+        return item;
     }
 
-    internal static unsafe IdHandle* InitIdHandle(IdHandle* ctd, IdSource* cte, IdTag* ctf)
+    internal static unsafe AnkItem* CopyAnkItem(AnkItem* target, AnkItem* item)
     {
-        *(int*)ctd = (int)cte;
-        return ctd;
+        return item;
     }
 
-    internal static unsafe ErHandle* CopyRecordVectorBegin(RecordVector* ctd, ErHandle* cte)
+    internal static unsafe InitHandle* InitHandleWithId(InitHandle* handle, IdSource* source, IdTag* tag)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)handle = (int)source;
+        return handle;
     }
 
-    internal static unsafe ErHandle* CopyRecordVectorEnd(RecordVector* ctd, ErHandle* cte)
+    internal static unsafe IdHandle* InitIdHandle(IdHandle* handle, IdSource* source, IdTag* tag)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)handle = (int)source;
+        return handle;
     }
 
-    internal static unsafe uint CountRecords(RecordVector* ctd)
+    internal static unsafe ErHandle* CopyRecordVectorBegin(RecordVector* vector, ErHandle* result)
+    {
+        *(int*)result = *(int*)vector;
+        return result;
+    }
+
+    internal static unsafe ErHandle* CopyRecordVectorEnd(RecordVector* vector, ErHandle* result)
+    {
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
+    }
+
+    internal static unsafe uint CountRecords(RecordVector* vector)
     {
         // Records are 272 bytes, so a span of 544 bytes counts 2. The division assumes the begin
         // and end pointers differ by a whole number of records.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 272);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 272);
     }
 
-    internal static unsafe void DestroyRecordRange(RecordVector* ctd, RecordItem* cte, RecordItem* ctf)
+    internal static unsafe void DestroyRecordRange(RecordVector* vector, RecordItem* first, RecordItem* last)
     {
-        RecordItem* ctg = cte;
+        RecordItem* item = first;
         // An empty range destroys nothing.
-        if (ctg != ctf)
+        if (item != last)
         {
             do
             {
-                crj(ctg);
+                crj(item);
                 // The stride must equal the 272-byte record size, or the loop never lands exactly
                 // on the end pointer.
-                ctg = (RecordItem*)((nuint)ctg + 272);
+                item = (RecordItem*)((nuint)item + 272);
             }
-            while (ctg != ctf);
+            while (item != last);
         }
     }
 
-    internal static unsafe void ClearRecordVector(RecordVector* ctd)
+    internal static unsafe void ClearRecordVector(RecordVector* vector)
     {
         // A null begin pointer means no storage was ever allocated, and the whole clear is
         // skipped. The three words are zeroed after freeing, so a second call does nothing.
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
+            a((VectorBase*)vector);
             // Elements are destroyed before their storage is released. Reversing these two steps
             // would run destructors on freed memory.
-            DestroyRecordRange(ctd, (RecordItem*)(*(int*)ctd), (RecordItem*)(*(int*)((nuint)ctd + 4)));
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            DestroyRecordRange(vector, (RecordItem*)(*(int*)vector), (RecordItem*)(*(int*)((nuint)vector + 4)));
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe RangeSource* GetRangeSource(RangeSource* ctd)
+    internal static unsafe RangeSource* GetRangeSource(RangeSource* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe RangeBuilder* InitRangeBuilder(RangeBuilder* ctd, RangeSource* cte)
+    internal static unsafe RangeBuilder* InitRangeBuilder(RangeBuilder* builder, RangeSource* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe RangeItem* CopyRangeItem(RangeBuilder* ctd, RangeItem* cte)
+    internal static unsafe RangeItem* CopyRangeItem(RangeBuilder* builder, RangeItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe RangeItem* CopyRangeItemSelf(RangeItem* ctd, RangeItem* cte)
+    internal static unsafe RangeItem* CopyRangeItemSelf(RangeItem* target, RangeItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe void ReleaseRangeItem(RangeItem* ctd, RecordItem* cte, uint ctf)
+    internal static unsafe void ReleaseRangeItem(RangeItem* allocator, RecordItem* memory, uint count)
     {
-        // Only cte is freed. The count ctf is not used.
-        c((void*)cte);
+        // Only memory is freed. The count is not used.
+        c((void*)memory);
     }
 
-    internal static unsafe uint CountPointers(PointerVector* ctd)
+    internal static unsafe uint CountPointers(PointerVector* vector)
     {
         // The entries are 4-byte pointers, so the byte span is shifted right by 2: 12 bytes gives
         // 3.
-        return (uint)(*(int*)((nuint)ctd + 4) - *(int*)ctd >> 2);
+        return (uint)(*(int*)((nuint)vector + 4) - *(int*)vector >> 2);
     }
 
-    internal static unsafe void ClearPointerVector(PointerVector* ctd)
+    internal static unsafe void ClearPointerVector(PointerVector* vector)
     {
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
+            a((VectorBase*)vector);
             // Pointer entries need no per-element teardown, so the storage is freed directly.
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe SourceBuffer* GetSourceBuffer(SourceBuffer* ctd)
+    internal static unsafe SourceBuffer* GetSourceBuffer(SourceBuffer* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe BufferBuilder* InitBufferBuilder(BufferBuilder* ctd, SourceBuffer* cte)
+    internal static unsafe BufferBuilder* InitBufferBuilder(BufferBuilder* builder, SourceBuffer* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe BufferItem* CopyBufferItem(BufferBuilder* ctd, BufferItem* cte)
+    internal static unsafe BufferItem* CopyBufferItem(BufferBuilder* builder, BufferItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe BufferItem* CopyBufferItemSelf(BufferItem* ctd, BufferItem* cte)
+    internal static unsafe BufferItem* CopyBufferItemSelf(BufferItem* target, BufferItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe void ReleaseQeItem(QeItem* ctd)
+    internal static unsafe void ReleaseQeItem(QeItem* item)
     {
-        c((void*)(*(int*)ctd));
+        c((void*)(*(int*)item));
     }
 
-    internal static unsafe FdHandle* CopyFdVectorBegin(FdVector* ctd, FdHandle* cte)
+    internal static unsafe FdHandle* CopyFdVectorBegin(FdVector* vector, FdHandle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe FdHandle* CopyFdVectorEnd(FdVector* ctd, FdHandle* cte)
+    internal static unsafe FdHandle* CopyFdVectorEnd(FdVector* vector, FdHandle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountFdEntries(FdVector* ctd)
+    internal static unsafe uint CountFdEntries(FdVector* vector)
     {
         // Entries are 52 bytes, so 104 bytes gives 2.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 52);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 52);
     }
 
-    internal static unsafe void ClearFdVector(FdVector* ctd)
+    internal static unsafe void ClearFdVector(FdVector* vector)
     {
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
-            FdItem* ctf = (FdItem*)(*(int*)((nuint)ctd + 4));
-            FdItem* ctg = (FdItem*)(*(int*)ctd);
-            if (ctg != ctf)
+            a((VectorBase*)vector);
+            FdItem* last = (FdItem*)(*(int*)((nuint)vector + 4));
+            FdItem* item = (FdItem*)(*(int*)vector);
+            if (item != last)
             {
                 do
                 {
                     // Each 52-byte item is torn down in place before the storage is freed.
-                    a(ctg, 0);
-                    ctg = (FdItem*)((nuint)ctg + 52);
+                    a(item, 0);
+                    item = (FdItem*)((nuint)item + 52);
                 }
-                while (ctg != ctf);
+                while (item != last);
             }
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe AqfSource* GetAqfSource(AqfSource* ctd)
+    internal static unsafe AqfSource* GetAqfSource(AqfSource* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe AqgBuilder* InitAqgBuilder(AqgBuilder* ctd, AqfSource* cte)
+    internal static unsafe AqgBuilder* InitAqgBuilder(AqgBuilder* builder, AqfSource* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe AqhItem* CopyAqhItem(AqgBuilder* ctd, AqhItem* cte)
+    internal static unsafe AqhItem* CopyAqhItem(AqgBuilder* builder, AqhItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe AqhItem* CopyAqhItemSelf(AqhItem* ctd, AqhItem* cte)
+    internal static unsafe AqhItem* CopyAqhItemSelf(AqhItem* target, AqhItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe FeHandle* CopyFeVectorBegin(FeVector* ctd, FeHandle* cte)
+    internal static unsafe FeHandle* CopyFeVectorBegin(FeVector* vector, FeHandle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe FeHandle* CopyFeVectorEnd(FeVector* ctd, FeHandle* cte)
+    internal static unsafe FeHandle* CopyFeVectorEnd(FeVector* vector, FeHandle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountFeEntries(FeVector* ctd)
+    internal static unsafe uint CountFeEntries(FeVector* vector)
     {
         // Entries are 32 bytes, so the span is shifted right by 5: 96 bytes gives 3.
-        return (uint)(*(int*)((nuint)ctd + 4) - *(int*)ctd >> 5);
+        return (uint)(*(int*)((nuint)vector + 4) - *(int*)vector >> 5);
     }
 
-    internal static unsafe void ClearFeVector(FeVector* ctd)
+    internal static unsafe void ClearFeVector(FeVector* vector)
     {
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
+            a((VectorBase*)vector);
             // The elements between begin and end are destroyed before the storage is freed.
-            a(ctd, (FdVector*)(*(int*)ctd), (FdVector*)(*(int*)((nuint)ctd + 4)));
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            a(vector, (FdVector*)(*(int*)vector), (FdVector*)(*(int*)((nuint)vector + 4)));
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe AqiSource* GetAqiSource(AqiSource* ctd)
+    internal static unsafe AqiSource* GetAqiSource(AqiSource* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe AqjBuilder* InitAqjBuilder(AqjBuilder* ctd, AqiSource* cte)
+    internal static unsafe AqjBuilder* InitAqjBuilder(AqjBuilder* builder, AqiSource* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe AqkItem* CopyAqkItem(AqjBuilder* ctd, AqkItem* cte)
+    internal static unsafe AqkItem* CopyAqkItem(AqjBuilder* builder, AqkItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe AqkItem* CopyAqkItemSelf(AqkItem* ctd, AqkItem* cte)
+    internal static unsafe AqkItem* CopyAqkItemSelf(AqkItem* target, AqkItem* item)
     {
-        return cte;
+        return item;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsEqualFdHandle(FdHandle* ctd, FdHandle* cte)
+    internal static unsafe bool IsEqualFdHandle(FdHandle* left, FdHandle* right)
     {
-        return *(int*)ctd == *(int*)cte;
+        return *(int*)left == *(int*)right;
     }
 
-    internal static unsafe uint CountFnEntries(FnVector* ctd)
+    internal static unsafe uint CountFnEntries(FnVector* vector)
     {
         // Entries are 36 bytes, matching the stride of AdvanceFnRecord.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 36);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 36);
     }
 
-    internal static unsafe ArhSource* GetArhSource(ArhSource* ctd)
+    internal static unsafe ArhSource* GetArhSource(ArhSource* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe ArhBuilder* InitArhBuilder(ArhBuilder* ctd, ArhSource* cte)
+    internal static unsafe ArhBuilder* InitArhBuilder(ArhBuilder* builder, ArhSource* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe ArjItem* CopyArjItem(ArhBuilder* ctd, ArjItem* cte)
+    internal static unsafe ArjItem* CopyArjItem(ArhBuilder* builder, ArjItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe ArjItem* CopyArjItemSelf(ArjItem* ctd, ArjItem* cte)
+    internal static unsafe ArjItem* CopyArjItemSelf(ArjItem* target, ArjItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe DhHandle* InitDhHandle(DhHandle* ctd, uint* cte, VectorBase* ctf)
+    internal static unsafe DhHandle* InitDhHandle(DhHandle* iterator, uint* pointer, VectorBase* vector)
     {
-        *(int*)ctd = (int)cte;
-        return ctd;
+        *(int*)iterator = (int)pointer;
+        return iterator;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsEqualDhHandle(DhHandle* ctd, DhHandle* cte)
+    internal static unsafe bool IsEqualDhHandle(DhHandle* left, DhHandle* right)
     {
-        return *(int*)ctd == *(int*)cte;
+        return *(int*)left == *(int*)right;
     }
 
-    internal static unsafe FnRef* InitFnRef(FnRef* ctd, DataPointer* cte, VectorBase* ctf)
+    internal static unsafe FnRef* InitFnRef(FnRef* iterator, DataPointer* data, VectorBase* vector)
     {
-        *(int*)ctd = (int)cte;
-        return ctd;
+        *(int*)iterator = (int)data;
+        return iterator;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsEqualFnRef(FnRef* ctd, FnRef* cte)
+    internal static unsafe bool IsEqualFnRef(FnRef* left, FnRef* right)
     {
-        return *(int*)ctd == *(int*)cte;
+        return *(int*)left == *(int*)right;
     }
 
-    internal static unsafe FsHandle* CopyFsVectorBegin(FsVector* ctd, FsHandle* cte)
+    internal static unsafe FsHandle* CopyFsVectorBegin(FsVector* vector, FsHandle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe FsHandle* CopyFsVectorEnd(FsVector* ctd, FsHandle* cte)
+    internal static unsafe FsHandle* CopyFsVectorEnd(FsVector* vector, FsHandle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountFsEntries(FsVector* ctd)
+    internal static unsafe uint CountFsEntries(FsVector* vector)
     {
         // Entries are 36 bytes.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 36);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 36);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsFsVectorEmpty(FsVector* ctd)
+    internal static unsafe bool IsFsVectorEmpty(FsVector* vector)
     {
         // The vector is empty when begin equals end, and that includes a vector that was never
         // allocated, where both are zero.
-        return *(int*)ctd == *(int*)((nuint)ctd + 4);
+        return *(int*)vector == *(int*)((nuint)vector + 4);
     }
 
-    internal static unsafe Ar4Builder* InitAr4Builder(Ar4Builder* ctd, Ar5Source* cte)
+    internal static unsafe Ar4Builder* InitAr4Builder(Ar4Builder* builder, Ar5Source* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe Ar6Item* CopyAr6Item(Ar4Builder* ctd, Ar6Item* cte)
+    internal static unsafe Ar6Item* CopyAr6Item(Ar4Builder* builder, Ar6Item* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe Ar6Item* CopyAr6ItemSelf(Ar6Item* ctd, Ar6Item* cte)
+    internal static unsafe Ar6Item* CopyAr6ItemSelf(Ar6Item* target, Ar6Item* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe void ReleaseAr3Item(Ar6Item* ctd, Ar3Item* cte, uint ctf)
+    internal static unsafe void ReleaseAr3Item(Ar6Item* allocator, Ar3Item* memory, uint count)
     {
-        c((void*)cte);
+        c((void*)memory);
     }
 
-    internal static unsafe FtSlot* CopyFtVectorBegin(FtVector* ctd, FtSlot* cte)
+    internal static unsafe FtSlot* CopyFtVectorBegin(FtVector* vector, FtSlot* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe FtSlot* CopyFtVectorEnd(FtVector* ctd, FtSlot* cte)
+    internal static unsafe FtSlot* CopyFtVectorEnd(FtVector* vector, FtSlot* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountFtEntries(FtVector* ctd)
+    internal static unsafe uint CountFtEntries(FtVector* vector)
     {
         // Entries are 168 bytes.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 168);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 168);
     }
 
-    internal static unsafe void ClearFtVector(FtVector* ctd)
+    internal static unsafe void ClearFtVector(FtVector* vector)
     {
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
+            a((VectorBase*)vector);
             // The elements are destroyed first, then the storage is freed, then begin, end and
             // capacity are zeroed.
-            a(ctd, (afe*)(*(int*)ctd), (afe*)(*(int*)((nuint)ctd + 4)));
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            a(vector, (afe*)(*(int*)vector), (afe*)(*(int*)((nuint)vector + 4)));
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe Ar7Source* GetAr7Source(Ar7Source* ctd)
+    internal static unsafe Ar7Source* GetAr7Source(Ar7Source* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe Ar8Builder* InitAr8Builder(Ar8Builder* ctd, Ar7Source* cte)
+    internal static unsafe Ar8Builder* InitAr8Builder(Ar8Builder* builder, Ar7Source* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe Ar9Item* CopyAr9Item(Ar8Builder* ctd, Ar9Item* cte)
+    internal static unsafe Ar9Item* CopyAr9Item(Ar8Builder* builder, Ar9Item* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe Ar9Item* CopyAr9ItemSelf(Ar9Item* ctd, Ar9Item* cte)
+    internal static unsafe Ar9Item* CopyAr9ItemSelf(Ar9Item* target, Ar9Item* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe F0Handle* CopyF0VectorBegin(F0Vector* ctd, F0Handle* cte)
+    internal static unsafe F0Handle* CopyF0VectorBegin(F0Vector* vector, F0Handle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe F0Handle* CopyF0VectorEnd(F0Vector* ctd, F0Handle* cte)
+    internal static unsafe F0Handle* CopyF0VectorEnd(F0Vector* vector, F0Handle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountF0Entries(F0Vector* ctd)
+    internal static unsafe uint CountF0Entries(F0Vector* vector)
     {
         // Entries are 52 bytes, the same stride DestroyF0Range steps by.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 52);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 52);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsF0VectorEmpty(F0Vector* ctd)
+    internal static unsafe bool IsF0VectorEmpty(F0Vector* vector)
     {
-        return *(int*)ctd == *(int*)((nuint)ctd + 4);
+        return *(int*)vector == *(int*)((nuint)vector + 4);
     }
 
-    internal static unsafe void DestroyF0Range(F0Vector* ctd, F0Item* cte, F0Item* ctf)
+    internal static unsafe void DestroyF0Range(F0Vector* vector, F0Item* first, F0Item* last)
     {
-        F0Item* ctg = cte;
-        if (ctg != ctf)
+        F0Item* item = first;
+        if (item != last)
         {
             do
             {
-                crs(ctg);
+                crs(item);
                 // The stride must match the 52-byte F0 entry size.
-                ctg = (F0Item*)((nuint)ctg + 52);
+                item = (F0Item*)((nuint)item + 52);
             }
-            while (ctg != ctf);
+            while (item != last);
         }
     }
 
-    internal static unsafe void ClearF0Vector(F0Vector* ctd)
+    internal static unsafe void ClearF0Vector(F0Vector* vector)
     {
-        if (*(int*)ctd != 0)
+        if (*(int*)vector != 0)
         {
-            a((VectorBase*)ctd);
+            a((VectorBase*)vector);
             // The elements are destroyed before their storage is freed. Zeroing afterwards makes a
             // repeated clear a no-op.
-            DestroyF0Range(ctd, (F0Item*)(*(int*)ctd), (F0Item*)(*(int*)((nuint)ctd + 4)));
-            c((void*)(*(int*)ctd));
-            *(int*)ctd = 0;
-            *(int*)((nuint)ctd + 8) = 0;
-            *(int*)((nuint)ctd + 4) = 0;
+            DestroyF0Range(vector, (F0Item*)(*(int*)vector), (F0Item*)(*(int*)((nuint)vector + 4)));
+            c((void*)(*(int*)vector));
+            *(int*)vector = 0;
+            *(int*)((nuint)vector + 8) = 0;
+            *(int*)((nuint)vector + 4) = 0;
         }
     }
 
-    internal static unsafe AssSource* GetAssSource(AssSource* ctd)
+    internal static unsafe AssSource* GetAssSource(AssSource* source)
     {
-        return ctd;
+        return source;
     }
 
-    internal static unsafe AstBuilder* InitAstBuilder(AstBuilder* ctd, AssSource* cte)
+    internal static unsafe AstBuilder* InitAstBuilder(AstBuilder* builder, AssSource* source)
     {
-        *(int*)ctd = 0;
-        *(int*)((nuint)ctd + 4) = 0;
-        *(int*)((nuint)ctd + 8) = 0;
-        return ctd;
+        *(int*)builder = 0;
+        *(int*)((nuint)builder + 4) = 0;
+        *(int*)((nuint)builder + 8) = 0;
+        return builder;
     }
 
-    internal static unsafe AsuItem* CopyAsuItem(AstBuilder* ctd, AsuItem* cte)
+    internal static unsafe AsuItem* CopyAsuItem(AstBuilder* builder, AsuItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe AsuItem* CopyAsuItemSelf(AsuItem* ctd, AsuItem* cte)
+    internal static unsafe AsuItem* CopyAsuItemSelf(AsuItem* target, AsuItem* item)
     {
-        return cte;
+        return item;
     }
 
-    internal static unsafe void ReleaseAe0Item(AsuItem* ctd, F0Item* cte, uint ctf)
+    internal static unsafe void ReleaseAe0Item(AsuItem* allocator, F0Item* memory, uint count)
     {
-        c((void*)cte);
+        c((void*)memory);
     }
 
-    internal static unsafe F1Handle* CopyF1VectorBegin(F1Vector* ctd, F1Handle* cte)
+    internal static unsafe F1Handle* CopyF1VectorBegin(F1Vector* vector, F1Handle* result)
     {
-        *(int*)cte = *(int*)ctd;
-        return cte;
+        *(int*)result = *(int*)vector;
+        return result;
     }
 
-    internal static unsafe F1Handle* CopyF1VectorEnd(F1Vector* ctd, F1Handle* cte)
+    internal static unsafe F1Handle* CopyF1VectorEnd(F1Vector* vector, F1Handle* result)
     {
-        *(int*)cte = *(int*)((nuint)ctd + 4);
-        return cte;
+        *(int*)result = *(int*)((nuint)vector + 4);
+        return result;
     }
 
-    internal static unsafe uint CountF1Entries(F1Vector* ctd)
+    internal static unsafe uint CountF1Entries(F1Vector* vector)
     {
         // Entries are 56 bytes, so 112 bytes gives 2.
-        return (uint)((*(int*)((nuint)ctd + 4) - *(int*)ctd) / 56);
+        return (uint)((*(int*)((nuint)vector + 4) - *(int*)vector) / 56);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsF1VectorEmpty(F1Vector* ctd)
+    internal static unsafe bool IsF1VectorEmpty(F1Vector* vector)
     {
-        return *(int*)ctd == *(int*)((nuint)ctd + 4);
+        return *(int*)vector == *(int*)((nuint)vector + 4);
     }
 }
