@@ -30,13 +30,13 @@ public partial class CursorListener
                 int height = *(int*)(bitmapInfo + 8);
                 int pitch = *(int*)(bitmapInfo + 12);
                 Module1.GetBitmapBits(maskBitmap, pitch * height, buffer);
-                Module1.b(maskBitmap);
+                Module1.DeleteObject(maskBitmap);
                 byte* color = null;
                 if (colorBitmap != null)
                 {
                     color = buffer + 2048;
                     Module1.GetBitmapBits(colorBitmap, width * height * 4, color);
-                    Module1.b(colorBitmap);
+                    Module1.DeleteObject(colorBitmap);
                 }
                 // A monochrome cursor's mask holds both planes, so it is twice the cursor's height.
                 cursorSize = new Size(width, color == null ? height / 2 : height);

@@ -34,7 +34,7 @@ using System.Windows;
             this.running = true;
             // 32513 is the standard Win32 IDC_IBEAM resource id, and it is loaded with no module
             // handle.
-            this.iBeamCursor = Module1.a(0, 32513);
+            this.iBeamCursor = Module1.LoadCursor(0, 32513);
             this.currentCursor = DisplayMetrics.GetCurrentCursor();
             this.thread.Start();
         }

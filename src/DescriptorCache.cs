@@ -32,8 +32,8 @@ public class DescriptorCache : IDisposable
     /// </summary>
     private unsafe int SelectLargestEntry(NativeContextHandle* module, char* type, char* resourceName, int param)
     {
-        NativeLookup* lookup = Module1.FindResourceEntry(module, resourceName, type);
-        NativeRow* group = (NativeRow*)Module1.LockEntry(Module1.BindEntry(module, lookup));
+        NativeLookup* lookup = Module1.FindResource(module, resourceName, type);
+        NativeRow* group = (NativeRow*)Module1.LockResource(Module1.LoadResource(module, lookup));
         int index = 0;
         if (0u < *(ushort*)((nint)group + 4))
         {
@@ -45,16 +45,16 @@ public class DescriptorCache : IDisposable
                 if (current == null || *(byte*)((nint)entry - 12) * *(ushort*)((nint)entry - 6) > *(ushort*)((nint)current + 6) * *(byte*)current)
                 {
                     cachedEntry = (NativeEntry*)((nint)entry - 12);
-                    lookup = Module1.FindResourceEntry(module, *(ushort*)entry, 3);
-                    NativeResult* data = (NativeResult*)Module1.LockEntry(Module1.BindEntry(module, lookup));
+                    lookup = Module1.FindResource(module, *(ushort*)entry, 3);
+                    NativeResult* data = (NativeResult*)Module1.LockResource(Module1.LoadResource(module, lookup));
                     NativeCursorInfo* previous = cachedHandle;
                     if (previous != null)
                     {
                         // The previous handle is released before it is replaced, so only one
                         // handle is held at a time.
-                        Module1.GetFileFlags(previous);
+                        Module1.DestroyIcon(previous);
                     }
-                    cachedHandle = Module1.CreateFileMapping((byte*)data, (uint)(*(int*)((nint)entry - 4)), 1, 196608u, *(byte*)((nint)entry - 12), *(byte*)((nint)entry - 11), 0u);
+                    cachedHandle = Module1.CreateIconFromResourceEx((byte*)data, (uint)(*(int*)((nint)entry - 4)), 1, 196608u, *(byte*)((nint)entry - 12), *(byte*)((nint)entry - 11), 0u);
                 }
                 index++;
                 entry = (NativeRow*)((nint)entry + 14);
@@ -72,7 +72,7 @@ public class DescriptorCache : IDisposable
             NativeCursorInfo* ptr = cachedHandle;
             if (ptr != null)
             {
-                Module1.GetFileFlags(ptr);
+                Module1.DestroyIcon(ptr);
             }
         }
     }

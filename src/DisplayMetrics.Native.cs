@@ -11,9 +11,9 @@ public partial class DisplayMetrics
     {
         if (ScaleFactor == -1)
         {
-            NativeDc* screen = Module1.c((NativeDrawContext*)null);
+            NativeDc* screen = Module1.GetDC(null);
             ScaleFactor = Module1.GetDeviceCaps(screen, 88) / 96.0;
-            Module1.a((NativeDrawContext*)null, screen);
+            Module1.ReleaseDC(null, screen);
         }
         return ScaleFactor;
     }

@@ -12,7 +12,7 @@ public partial class DisplayMetrics
         /// <summary>Convert pixel count to a logical measure, depending on dpi</summary>
         public unsafe static int ScaleRect(NativeDrawContext* a_context, NativeRect* a_r)
         {
-            int result = Module1.a(a_context, a_r);
+            int result = Module1.GetWindowRect(a_context, a_r);
             int* values = (int*)a_r;
             
             values[3] = (int)(values[3] / GetScaleFactor());
@@ -73,14 +73,14 @@ public partial class DisplayMetrics
 	 {
 	     if (a_osRelative == true)
 	     {
-	         double metric = Module1.c(0);
+	         double metric = Module1.GetSystemMetrics(0);
 	         // Multiplies by the scale, then truncates. For example, a metric of 1280 at scale 1.5
 	         // gives 1920.
 	         return (int)(GetScaleFactor() * metric);
 	     }
 	     else
 	     {
-	         return Module1.c(0);
+	         return Module1.GetSystemMetrics(0);
 	     }
 	 }
 	
@@ -88,17 +88,17 @@ public partial class DisplayMetrics
 	{
 	    if (a_osRelative == true)
 	    {
-	        double metric = Module1.c(1);
+	        double metric = Module1.GetSystemMetrics(1);
 	        return (int)(GetScaleFactor() * metric);
 	    }
 	    else
 	    {
-	        return Module1.c(1);
+	        return Module1.GetSystemMetrics(1);
 	    }
 	}
 	
      public static void SetDpiAware()
      {
-     	Module1.b(1);
+     	Module1.SetProcessDpiAwareness(1);
 	 }
 }

@@ -49,13 +49,13 @@ public unsafe class WindowCapture : IDisposable
         // InitializeDc must run first, since the buffer DCs below are created from ScreenDc and
         // SourceDc.
         InitializeDc();
-        BufferDc = Module1.a(ScreenDc);
-        SourceBufferDc = Module1.a(SourceDc);
+        BufferDc = Module1.CreateCompatibleDC(ScreenDc);
+        SourceBufferDc = Module1.CreateCompatibleDC(SourceDc);
         // Width and Height are still zero here; UpdateBounds below resizes the bitmap to the real
         // bounds.
-        NativeBitmap* bitmap = Module1.a(ScreenDc, Width, Height);
+        NativeBitmap* bitmap = Module1.CreateCompatibleBitmap(ScreenDc, Width, Height);
         BitmapHandle = bitmap;
-        Module1.a(BufferDc, (void*)bitmap);
+        Module1.SelectObject(BufferDc, bitmap);
         UpdateBounds();
         SelectBitmap();
         IsReady = 1;
@@ -68,13 +68,13 @@ public unsafe class WindowCapture : IDisposable
     void DisposeNative()
     {
         if (BufferDc != null)
-            Module1.b(BufferDc);
+            Module1.DeleteDC(BufferDc);
         if (BitmapHandle != null)
-            Module1.b((void*)BitmapHandle);
+            Module1.DeleteObject(BitmapHandle);
         if (SourceBufferDc != null)
-            Module1.b(SourceBufferDc);
+            Module1.DeleteDC(SourceBufferDc);
         foreach (DictionaryEntry entry in HandleBitmaps)
-            Module1.a((NativeDrawContext*)((IntPtr)entry.Key).ToPointer(), (NativeDc*)((IntPtr)entry.Value).ToPointer());
+            Module1.ReleaseDC((NativeDrawContext*)((IntPtr)entry.Key).ToPointer(), (NativeDc*)((IntPtr)entry.Value).ToPointer());
     }
 
     public void UpdateWindowList(List<IntPtr> windows)
@@ -92,7 +92,7 @@ public unsafe class WindowCapture : IDisposable
             if (!ExcludedHandles.Contains(handle) && !CapturedHandles.Contains(handle))
             {
                 CapturedHandles.Add(handle);
-                NativeDc* dc = Module1.a((NativeDrawContext*)handle.ToPointer());
+                NativeDc* dc = Module1.GetWindowDC((NativeDrawContext*)handle.ToPointer());
                 HandleBitmaps.Add(handle, new IntPtr((void*)dc));
             }
         }
@@ -107,7 +107,7 @@ public unsafe class WindowCapture : IDisposable
                 NativeDc* dc = (NativeDc*)((IntPtr)HandleBitmaps[handle]).ToPointer();
                 // Each DC is released with the window it was taken from, before the handle's table
                 // entry is dropped.
-                Module1.a((NativeDrawContext*)handle.ToPointer(), dc);
+                Module1.ReleaseDC((NativeDrawContext*)handle.ToPointer(), dc);
                 HandleBitmaps.Remove(handle);
                 removed.Add(handle);
             }
@@ -126,18 +126,18 @@ public unsafe class WindowCapture : IDisposable
     public void Resize(double width, double height)
     {
         if (BufferDc != null)
-            Module1.b(BufferDc);
-        Module1.b((void*)BitmapHandle);
-        NativeDc* screenDc = Module1.c((NativeDrawContext*)null);
-        BufferDc = Module1.a(screenDc);
+            Module1.DeleteDC(BufferDc);
+        Module1.DeleteObject(BitmapHandle);
+        NativeDc* screenDc = Module1.GetDC(null);
+        BufferDc = Module1.CreateCompatibleDC(screenDc);
         Console.WriteLine("Creating new bitmap with width: " + Width + ", height : " + Height);
-        NativeBitmap* bitmap = Module1.a(screenDc, (int)width, (int)height);
-        Module1.a((NativeDrawContext*)null, screenDc);
+        NativeBitmap* bitmap = Module1.CreateCompatibleBitmap(screenDc, (int)width, (int)height);
+        Module1.ReleaseDC(null, screenDc);
         BitmapHandle = bitmap;
         if (bitmap == null)
             Console.WriteLine("hBitmap is now null");
         // The new bitmap is selected into the fresh buffer DC, even when creation returned null.
-        Module1.a(BufferDc, (void*)BitmapHandle);
+        Module1.SelectObject(BufferDc, BitmapHandle);
     }
 
     public void UpdateBounds()
@@ -145,7 +145,7 @@ public unsafe class WindowCapture : IDisposable
         if (UseDefaultBounds != 0)
             SourceBounds = Source.NativeBounds;
         else
-            Module1.a(WindowHandle, SourceBounds);
+            Module1.GetWindowRect(WindowHandle, SourceBounds);
 
         // The rect is read as four ints: left, top, right, bottom. For example, bounds
         // 100,50,900,650 give 800 x 600.
@@ -173,21 +173,21 @@ public unsafe class WindowCapture : IDisposable
 
     public void InitializeDc()
     {
-        ScreenDc = Module1.c((NativeDrawContext*)null);
+        ScreenDc = Module1.GetDC(null);
         if (ScreenDc == null)
             Console.WriteLine("Couldnt get a DC!");
         // Without a target window, capture reads straight from the screen DC.
         if (WindowHandle == null)
             SourceDc = ScreenDc;
         else
-            SourceDc = Module1.a(WindowHandle);
+            SourceDc = Module1.GetWindowDC(WindowHandle);
     }
 
     public void SelectBitmap()
     {
-        Module1.a((NativeDrawContext*)null, ScreenDc);
+        Module1.ReleaseDC(null, ScreenDc);
         if (SourceDc != null && WindowHandle != null)
-            Module1.a(WindowHandle, SourceDc);
+            Module1.ReleaseDC(WindowHandle, SourceDc);
     }
 
     protected virtual void Dispose(bool disposing)

@@ -60,7 +60,7 @@ internal partial class Module1
     /// <summary>
     /// GetSystemMetrics: SM_CXSCREEN (0) and SM_CYSCREEN (1), the primary monitor's size.
     /// </summary>
-    internal static int c(int index)
+    internal static int GetSystemMetrics(int index)
     {
         int[] primary = ReadMonitors()[0];
         if (index == 0)
@@ -73,7 +73,7 @@ internal partial class Module1
     /// <summary>
     /// SetProcessDpiAwareness: kept; the stand-in screen has the same DPI either way.
     /// </summary>
-    internal static void b(int awareness)
+    internal static void SetProcessDpiAwareness(int awareness)
     {
         dpiAwareness = awareness;
     }
@@ -140,7 +140,7 @@ internal partial class Module1
             return liveDcs.Contains((IntPtr)dc);
     }
 
-    private static unsafe int DeleteDc(NativeDc* dc)
+    private static unsafe int FreeDc(NativeDc* dc)
     {
         lock (liveDcs)
             liveDcs.Remove((IntPtr)dc);
@@ -151,17 +151,17 @@ internal partial class Module1
     /// <summary>
     /// GetDC: a DC of the window, or of the primary screen for a null window.
     /// </summary>
-    internal static unsafe NativeDc* c(NativeDrawContext* window)
+    internal static unsafe NativeDc* GetDC(NativeDrawContext* window)
     {
         if (window == null)
-            return NewDc(c(0), c(1));
-        return a(window);
+            return NewDc(GetSystemMetrics(0), GetSystemMetrics(1));
+        return GetWindowDC(window);
     }
 
     /// <summary>
     /// GetWindowDC: a DC the size of the window.
     /// </summary>
-    internal static unsafe NativeDc* a(NativeDrawContext* window)
+    internal static unsafe NativeDc* GetWindowDC(NativeDrawContext* window)
     {
         int* rect = (int*)window;
         return NewDc(rect[2] - rect[0], rect[3] - rect[1]);
@@ -170,15 +170,15 @@ internal partial class Module1
     /// <summary>
     /// ReleaseDC: frees a DC that GetDC or GetWindowDC gave.
     /// </summary>
-    internal static unsafe int a(NativeDrawContext* window, NativeDc* dc)
+    internal static unsafe int ReleaseDC(NativeDrawContext* window, NativeDc* dc)
     {
-        return DeleteDc(dc);
+        return FreeDc(dc);
     }
 
     /// <summary>
     /// CreateCompatibleDC: a memory DC, 1 x 1 until a bitmap is selected into it.
     /// </summary>
-    internal static unsafe NativeDc* a(NativeDc* dc)
+    internal static unsafe NativeDc* CreateCompatibleDC(NativeDc* dc)
     {
         return IsLive(dc) ? NewDc(1, 1) : null;
     }
@@ -186,9 +186,9 @@ internal partial class Module1
     /// <summary>
     /// DeleteDC.
     /// </summary>
-    internal static unsafe int b(NativeDc* dc)
+    internal static unsafe int DeleteDC(NativeDc* dc)
     {
-        return DeleteDc(dc);
+        return FreeDc(dc);
     }
 
     private static unsafe int* NewBitmap(int width, int height, int bitsSize)
@@ -216,7 +216,7 @@ internal partial class Module1
     /// <summary>
     /// CreateCompatibleBitmap: width x height 4-byte pixels, all 0.
     /// </summary>
-    internal static unsafe NativeBitmap* a(NativeDc* dc, int width, int height)
+    internal static unsafe NativeBitmap* CreateCompatibleBitmap(NativeDc* dc, int width, int height)
     {
         return IsLive(dc) ? (NativeBitmap*)NewBitmap(width, height, width * height * 4) : null;
     }
@@ -224,7 +224,7 @@ internal partial class Module1
     /// <summary>
     /// SelectObject: selects a bitmap into a DC, which takes its size; returns the one it replaces.
     /// </summary>
-    internal static unsafe void* a(NativeDc* dc, void* selected)
+    internal static unsafe void* SelectObject(NativeDc* dc, void* selected)
     {
         if (selected == null)
             return null;
@@ -239,7 +239,7 @@ internal partial class Module1
     /// <summary>
     /// DeleteObject, of a bitmap.
     /// </summary>
-    internal static unsafe int b(void* bitmap)
+    internal static unsafe int DeleteObject(void* bitmap)
     {
         lock (monochromeBitmaps)
             monochromeBitmaps.Remove((IntPtr)bitmap);
@@ -290,7 +290,7 @@ internal partial class Module1
     /// <summary>
     /// GetWindowRect of a window opened by OpenWindow; 0 for no window.
     /// </summary>
-    internal static unsafe int a(NativeDrawContext* window, NativeRect* rect)
+    internal static unsafe int GetWindowRect(NativeDrawContext* window, NativeRect* rect)
     {
         if (window == null)
             return 0;
@@ -324,7 +324,7 @@ internal partial class Module1
     /// LoadCursor of a stock cursor (module 0): each id has one cursor, made on the first ask with a
     /// blank 32 x 32 image (AND plane all set, XOR plane clear).
     /// </summary>
-    internal static unsafe NativeCursorInfo* a(int module, int id)
+    internal static unsafe NativeCursorInfo* LoadCursor(int module, int id)
     {
         lock (stockCursors)
         {
@@ -347,7 +347,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ChangeCursor(int stockId)
     {
-        currentCursor = a(0, stockId);
+        currentCursor = LoadCursor(0, stockId);
     }
 
     /// <summary>
@@ -368,7 +368,7 @@ internal partial class Module1
     internal static unsafe int GetCursorInfo(void* info)
     {
         if (currentCursor == null)
-            currentCursor = a(0, 32512);
+            currentCursor = LoadCursor(0, 32512);
         *(int*)((byte*)info + 4) = 1;
         *(NativeCursorInfo**)((byte*)info + 8) = currentCursor;
         *(long*)((byte*)info + 16) = 0;
@@ -454,7 +454,7 @@ internal partial class Module1
     /// <summary>
     /// FindResource of the icon group (name 1, type RT_GROUP_ICON): the resource is its data.
     /// </summary>
-    internal static unsafe NativeLookup* FindResourceEntry(NativeContextHandle* module, char* name, char* type)
+    internal static unsafe NativeLookup* FindResource(NativeContextHandle* module, char* name, char* type)
     {
         if (name != (char*)1 || type != (char*)14)
             return null;
@@ -464,7 +464,7 @@ internal partial class Module1
     /// <summary>
     /// FindResource of an icon image (type RT_ICON, 3) by its id: the image in the icon file.
     /// </summary>
-    internal static unsafe NativeLookup* FindResourceEntry(NativeContextHandle* module, ushort id, int type)
+    internal static unsafe NativeLookup* FindResource(NativeContextHandle* module, ushort id, int type)
     {
         byte* file = (byte*)module + 8;
         if (type != 3 || id < 1 || id > *(ushort*)(file + 4))
@@ -475,7 +475,7 @@ internal partial class Module1
     /// <summary>
     /// LoadResource: the resource's data stays where the module holds it.
     /// </summary>
-    internal static unsafe void* BindEntry(NativeContextHandle* module, NativeLookup* lookup)
+    internal static unsafe void* LoadResource(NativeContextHandle* module, NativeLookup* lookup)
     {
         return lookup;
     }
@@ -483,7 +483,7 @@ internal partial class Module1
     /// <summary>
     /// LockResource.
     /// </summary>
-    internal static unsafe void* LockEntry(void* entry)
+    internal static unsafe void* LockResource(void* entry)
     {
         return entry;
     }
@@ -491,7 +491,7 @@ internal partial class Module1
     /// <summary>
     /// CreateIconFromResourceEx: an icon holding width, height and a copy of the image's size bytes.
     /// </summary>
-    internal static unsafe NativeCursorInfo* CreateFileMapping(byte* data, uint size, int isIcon, uint version, byte width, byte height, uint flags)
+    internal static unsafe NativeCursorInfo* CreateIconFromResourceEx(byte* data, uint size, int isIcon, uint version, byte width, byte height, uint flags)
     {
         int* icon = (int*)AllocateMemory(8 + size);
         icon[0] = width;
@@ -503,7 +503,7 @@ internal partial class Module1
     /// <summary>
     /// DestroyIcon.
     /// </summary>
-    internal static unsafe int GetFileFlags(NativeCursorInfo* icon)
+    internal static unsafe int DestroyIcon(NativeCursorInfo* icon)
     {
         ReleaseBlock(icon);
         return 1;
