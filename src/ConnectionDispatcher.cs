@@ -122,12 +122,12 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
 
     public unsafe void Reset()
     {
-        Module1.SetTableOption(nativeContext, default(TableOption));
+        Module1.ResetTunnelChannels(nativeContext, default(TableOption));
     }
 
     public unsafe void Deregister(ChannelMessage channel)
     {
-        Module1.SetTableLimit(nativeContext, channel.Id);
+        Module1.DeregisterTunnelChannel(nativeContext, channel.Id);
     }
 
     public unsafe void Register(ChannelMessage channel)
@@ -138,25 +138,24 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
         {
             channels.Add(channel.Id, channel);
         }
-        Module1.SetTableFlag(nativeContext, channel.Id);
+        Module1.RegisterTunnelChannel(nativeContext, channel.Id);
     }
 
     public unsafe void SetMode(ChannelMessage channel, PayloadKind kind)
     {
-        Module1.SetTableRange(nativeContext, Convert.ToInt32(kind), channel.Id);
+        Module1.SetTunnelChannelMode(nativeContext, Convert.ToInt32(kind), channel.Id);
     }
 
     public unsafe int GetStatus()
     {
-        return Module1.GetTableCount(nativeContext);
+        return Module1.GetTunnelChannelCount(nativeContext);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool IsActive()
     {
         // Any nonzero count from the native table counts as active.
-        int active = ((Module1.GetTableCount(nativeContext) != 0) ? 1 : 0);
-        return (byte)active != 0;
+        return Module1.GetTunnelChannelCount(nativeContext) != 0;
     }
 
     [SpecialName]

@@ -308,7 +308,7 @@ internal partial class Module1
         handleSlot = (ChannelState*)((nuint)channel + 12);
         // The bitrate is reported before the statistics.
         GetClientTarget((ClientHandle*)handleSlot).NotifyBitrateChanged(((int)bitrate));
-        GetClientTarget((ClientHandle*)handleSlot).NotifyStatistics(fractionLoss, rtt, c(channel), a(channel));
+        GetClientTarget((ClientHandle*)handleSlot).NotifyStatistics(fractionLoss, rtt, GetChannelNackRatio(channel), GetChannelOutRate(channel));
     }
 
     internal static unsafe void SetChannelMode(ChannelState* channel, int mode)
@@ -347,7 +347,7 @@ internal partial class Module1
 
     internal static unsafe void UpdateChannel(ChannelState* channel, int fractionLoss, int rtt)
     {
-        GetClientTarget((ClientHandle*)((nuint)channel + 12)).NotifyStatistics(fractionLoss, rtt, c(channel), a(channel));
+        GetClientTarget((ClientHandle*)((nuint)channel + 12)).NotifyStatistics(fractionLoss, rtt, GetChannelNackRatio(channel), GetChannelOutRate(channel));
     }
 
     internal static unsafe void SetChannelLevel(ChannelState* channel, int status)

@@ -37,10 +37,10 @@ public class VideoEncoder
         Console.WriteLine("EncoderThreadMain begin");
         while (*(byte*)nativeEncoder != 0)
         {
-            Module1.g(nativeEncoder);
+            Module1.EncodeFrame(nativeEncoder);
             // The sleep interval between encode steps comes from the native encoder, in
             // milliseconds.
-            Thread.Sleep((int)Module1.f(nativeEncoder));
+            Thread.Sleep((int)Module1.GetFrameInterval(nativeEncoder));
         }
         Console.WriteLine("Exiting VideoEncoderInterface::EncoderThreadMain");
     }
@@ -50,7 +50,7 @@ public class VideoEncoder
 
     public unsafe void Stop()
     {
-        Module1.e(nativeEncoder);
+        Module1.StopEncoder(nativeEncoder);
         // An unstarted thread cannot be joined. A running one gets 500 ms to see the stop flag
         // before it is aborted.
         if (thread.ThreadState != System.Threading.ThreadState.Unstarted)
@@ -77,7 +77,7 @@ public class VideoEncoder
     public unsafe void RequestKeyFrame()
     {
         Console.WriteLine("VideoEncoderInterface:: received key frame request");
-        Module1.h(nativeEncoder);
+        Module1.RequestEncoderKeyFrame(nativeEncoder);
 
         EventHandler handler = KeyFrameRequestReceived;
         if (handler != null) handler(this, new EventArgs());
@@ -99,27 +99,27 @@ public class VideoEncoder
         if (throughputCritical)
             AnalyticsReporter.Instance.Report((AnalyticsEventArgs)80);
 
-        Module1.h(nativeEncoder);
+        Module1.RequestEncoderKeyFrame(nativeEncoder);
     }
 
     public unsafe int GetFrameCount()
     {
-        return Module1.b(nativeEncoder);
+        return Module1.GetEncodedFrameCount(nativeEncoder);
     }
 
     public unsafe void SetBitrate(double bitrate)
     {
         AnalyticsReporter.Instance.Report((AnalyticsEventArgs)74);
-        Module1.b(nativeEncoder, bitrate);
+        Module1.SetEncoderBitrate(nativeEncoder, bitrate);
     }
     public unsafe void SetFrameRate(double frameRate)
     {
         AnalyticsReporter.Instance.Report((AnalyticsEventArgs)75);
-        Module1.a(nativeEncoder, frameRate);
+        Module1.SetEncoderFrameRate(nativeEncoder, frameRate);
     }
     public unsafe void SetQuality(int quality)
     {
-        Module1.a(nativeEncoder, (double)quality, 0);
+        Module1.SetEncoderQuality(nativeEncoder, quality, 0);
     }
     public void NotifyClients(int hz)
     {
@@ -144,6 +144,6 @@ public class VideoEncoder
 
     public unsafe void SetEnabled(bool enabled)
     {
-        Module1.a(nativeEncoder, enabled);
+        Module1.SetEncoderEnabled(nativeEncoder, enabled);
     }
 }

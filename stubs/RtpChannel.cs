@@ -187,7 +187,7 @@ internal partial class Module1
     /// <summary>
     /// The output rate of the last report window, in kbit/s.
     /// </summary>
-    internal static unsafe double a(ChannelState* state)
+    internal static unsafe double GetChannelOutRate(ChannelState* state)
     {
         return *(double*)((byte*)state + 40);
     }
@@ -195,7 +195,7 @@ internal partial class Module1
     /// <summary>
     /// NACKs per packet sent.
     /// </summary>
-    internal static unsafe double c(ChannelState* state)
+    internal static unsafe double GetChannelNackRatio(ChannelState* state)
     {
         int packets = *(int*)((byte*)state + 16);
         return packets == 0 ? 0d : *(int*)((byte*)state + 32) / (double)packets;

@@ -88,7 +88,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void DestroyTunnelContext(NativeContext* context)
     {
-        SetTableOption(context, default(TableOption));
+        ResetTunnelChannels(context, default(TableOption));
         GCHandle.FromIntPtr(((IntPtr*)context)[0]).Free();
         GCHandle.FromIntPtr(((IntPtr*)context)[1]).Free();
         ReleaseBlock(context);
@@ -98,7 +98,7 @@ internal partial class Module1
     /// Registers the channel: it waits for the next incoming tunnel, and the loopback port is
     /// listened on while some channel waits.
     /// </summary>
-    internal static unsafe void SetTableFlag(NativeContext* context, int channelId)
+    internal static unsafe void RegisterTunnelChannel(NativeContext* context, int channelId)
     {
         ConnectionBase target = TunnelTarget(context);
         TunnelState state = GetTunnelState(context);
@@ -124,7 +124,7 @@ internal partial class Module1
     /// <summary>
     /// Deregisters the channel and closes its tunnel, without reporting the close to it.
     /// </summary>
-    internal static unsafe void SetTableLimit(NativeContext* context, int channelId)
+    internal static unsafe void DeregisterTunnelChannel(NativeContext* context, int channelId)
     {
         TunnelState state = GetTunnelState(context);
         TunnelChannel channel;
@@ -142,7 +142,7 @@ internal partial class Module1
         JoinTunnelThread(acceptor);
     }
 
-    internal static unsafe void SetTableRange(NativeContext* context, int mode, int channelId)
+    internal static unsafe void SetTunnelChannelMode(NativeContext* context, int mode, int channelId)
     {
         TunnelState state = GetTunnelState(context);
         lock (state)
@@ -158,7 +158,7 @@ internal partial class Module1
     /// <summary>
     /// Resets the table: every channel is dropped and its tunnel closed, and listening stops.
     /// </summary>
-    internal static unsafe void SetTableOption(NativeContext* context, TableOption option)
+    internal static unsafe void ResetTunnelChannels(NativeContext* context, TableOption option)
     {
         TunnelState state = GetTunnelState(context);
         List<TunnelChannel> channels;
@@ -176,7 +176,7 @@ internal partial class Module1
         JoinTunnelThread(acceptor);
     }
 
-    internal static unsafe int GetTableCount(NativeContext* context)
+    internal static unsafe int GetTunnelChannelCount(NativeContext* context)
     {
         TunnelState state = GetTunnelState(context);
         lock (state)

@@ -43,7 +43,7 @@ internal partial class Module1
     /// Encodes the source's current bitmap into one frame and hands it to the VideoEncoder's
     /// SendFrameToClients. A size change forces a key frame.
     /// </summary>
-    internal static unsafe void g(NativeEncoder* encoder)
+    internal static unsafe void EncodeFrame(NativeEncoder* encoder)
     {
         byte* block = (byte*)encoder;
         WindowCapture source = (WindowCapture)GCHandle.FromIntPtr(new IntPtr(*(int*)(block + 8))).Target;
@@ -122,43 +122,43 @@ internal partial class Module1
     /// <summary>
     /// The frame interval in milliseconds.
     /// </summary>
-    internal static unsafe double f(NativeEncoder* encoder)
+    internal static unsafe double GetFrameInterval(NativeEncoder* encoder)
     {
         return 1000.0 / *(double*)((byte*)encoder + 16);
     }
 
-    internal static unsafe void h(NativeEncoder* encoder)
+    internal static unsafe void RequestEncoderKeyFrame(NativeEncoder* encoder)
     {
         *((byte*)encoder + 1) = 1;
     }
 
-    internal static unsafe void e(NativeEncoder* encoder)
+    internal static unsafe void StopEncoder(NativeEncoder* encoder)
     {
         *(byte*)encoder = 0;
     }
 
-    internal static unsafe int b(NativeEncoder* encoder)
+    internal static unsafe int GetEncodedFrameCount(NativeEncoder* encoder)
     {
         return *(int*)((byte*)encoder + 12);
     }
 
-    internal static unsafe void b(NativeEncoder* encoder, double bitrate)
+    internal static unsafe void SetEncoderBitrate(NativeEncoder* encoder, double bitrate)
     {
         *(double*)((byte*)encoder + 24) = bitrate;
     }
 
-    internal static unsafe void a(NativeEncoder* encoder, double frameRate)
+    internal static unsafe void SetEncoderFrameRate(NativeEncoder* encoder, double frameRate)
     {
         *(double*)((byte*)encoder + 16) = frameRate;
     }
 
-    internal static unsafe void a(NativeEncoder* encoder, double quality, int mode)
+    internal static unsafe void SetEncoderQuality(NativeEncoder* encoder, double quality, int mode)
     {
         *(double*)((byte*)encoder + 32) = quality;
         *(int*)((byte*)encoder + 40) = mode;
     }
 
-    internal static unsafe void a(NativeEncoder* encoder, bool enabled)
+    internal static unsafe void SetEncoderEnabled(NativeEncoder* encoder, bool enabled)
     {
         *((byte*)encoder + 2) = (byte)(enabled ? 1 : 0);
     }
