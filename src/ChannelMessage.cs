@@ -1,19 +1,19 @@
 	public abstract class ChannelMessage
 	{
 
-		public abstract void Open();
+		public abstract void OnOpened();
 
-		public abstract void Start();
+		public abstract void OnClosed();
 
-		public abstract void SendBytes(byte[] a_Response);
+		public abstract void OnDataReceived(byte[] data);
 
-		public abstract void ReceiveBytes(byte[] a_Response);
+		public abstract void OnRtpPacketReceived(byte[] data);
 
-		public abstract void SetTimeout(int a_errorCode);
+		public abstract void OnFeedbackReceived(int feedback);
 
-		public abstract void SendText(string a_Message);
+		public abstract void OnTransportReported(string transport);
 
-		public abstract void Close();
+		public abstract void OnIncomingTunnel();
 
 		public ChannelMessage()
 		{

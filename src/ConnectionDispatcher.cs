@@ -214,13 +214,13 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
             byte[] array = new byte[length];
             IntPtr source = new IntPtr(data);
             Marshal.Copy(source, array, 0, length);
-            ((ChannelMessage)channels[channelId]).SendBytes(array);
+            ((ChannelMessage)channels[channelId]).OnDataReceived(array);
         }
     }
 
     /// <summary>
-    /// Same copy as DeliverData, but routed to ReceiveBytes, which SessionClient forwards to its
-    /// listener as an RTP packet.
+    /// Same copy as DeliverData, but routed to OnRtpPacketReceived, which SessionClient forwards to
+    /// its listener as an RTP packet.
     /// </summary>
     public override unsafe void DeliverRtpPacket(void* data, int length, int channelId)
     {
@@ -229,18 +229,18 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
             byte[] array = new byte[length];
             IntPtr source = new IntPtr(data);
             Marshal.Copy(source, array, 0, length);
-            ((ChannelMessage)channels[channelId]).ReceiveBytes(array);
+            ((ChannelMessage)channels[channelId]).OnRtpPacketReceived(array);
         }
     }
 
     /// <summary>
-    /// Feedback values reach SetTimeout, which SessionClient ignores.
+    /// Feedback values reach OnFeedbackReceived, which SessionClient ignores.
     /// </summary>
     public override void DeliverFeedback(int value, int channelId)
     {
         if (channels.ContainsKey(channelId))
         {
-            ((ChannelMessage)channels[channelId]).SetTimeout(value);
+            ((ChannelMessage)channels[channelId]).OnFeedbackReceived(value);
         }
     }
 
@@ -248,19 +248,19 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
     {
         if (channels.ContainsKey(channelId))
         {
-            ((ChannelMessage)channels[channelId]).Open();
+            ((ChannelMessage)channels[channelId]).OnOpened();
         }
     }
 
     /// <summary>
-    /// A closed notification calls the channel's Start, which SessionClient turns into
+    /// A closed notification calls the channel's OnClosed, which SessionClient turns into
     /// OnConnectionClosed.
     /// </summary>
     public override void NotifyConnectionClosed(int channelId)
     {
         if (channels.ContainsKey(channelId))
         {
-            ((ChannelMessage)channels[channelId]).Start();
+            ((ChannelMessage)channels[channelId]).OnClosed();
         }
     }
 
@@ -270,25 +270,25 @@ public partial class ConnectionDispatcher : ConnectionBase, IDisposable
     }
 
     /// <summary>
-    /// The transport name goes to SendText, where SessionClient uses it to set Relayed.
+    /// The transport name goes to OnTransportReported, where SessionClient uses it to set Relayed.
     /// </summary>
     public override void NotifyTransport(string transport, int channelId)
     {
         if (channels.ContainsKey(channelId))
         {
-            ((ChannelMessage)channels[channelId]).SendText(transport);
+            ((ChannelMessage)channels[channelId]).OnTransportReported(transport);
         }
     }
 
     /// <summary>
-    /// An incoming tunnel calls the channel's Close, which SessionClient turns into
+    /// An incoming tunnel calls the channel's OnIncomingTunnel, which SessionClient turns into
     /// OnIncomingTunnel.
     /// </summary>
     public override void NotifyIncomingTunnel(int channelId)
     {
         if (channels.ContainsKey(channelId))
         {
-            ((ChannelMessage)channels[channelId]).Close();
+            ((ChannelMessage)channels[channelId]).OnIncomingTunnel();
         }
     }
 

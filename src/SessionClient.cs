@@ -23,8 +23,8 @@ public class SessionClient : ChannelMessage, IDisposable
     }
 
     /// <summary>
-    /// Becomes true when SendText receives "stun" or "relay". Nothing in this class sets it back to
-    /// false after construction.
+    /// Becomes true when OnTransportReported receives "stun" or "relay". Nothing in this class sets
+    /// it back to false after construction.
     /// </summary>
     public bool Relayed;
 
@@ -131,7 +131,7 @@ public class SessionClient : ChannelMessage, IDisposable
         return Relayed;
     }
 
-    public override void Open()
+    public override void OnOpened()
     {
         Console.WriteLine("Connection opened!!!");
         eventListener.OnConnectionOpened(this);
@@ -140,7 +140,7 @@ public class SessionClient : ChannelMessage, IDisposable
     /// <summary>
     /// The dispatcher calls this on connection close, so here it reports closure to the listener.
     /// </summary>
-    public override void Start()
+    public override void OnClosed()
     {
         eventListener.OnConnectionClosed(this);
     }
@@ -149,7 +149,7 @@ public class SessionClient : ChannelMessage, IDisposable
     /// The dispatcher delivers the tunnel's control data here; every whole frame collected so far
     /// goes to the listener as a ControlMessage.
     /// </summary>
-    public override void SendBytes(byte[] data)
+    public override void OnDataReceived(byte[] data)
     {
         connectionBuffer.Append(data);
         FBProtocol.ControlMessage message;
@@ -159,26 +159,26 @@ public class SessionClient : ChannelMessage, IDisposable
         }
     }
 
-    public override void ReceiveBytes(byte[] data)
+    public override void OnRtpPacketReceived(byte[] data)
     {
         eventListener.OnReadRTPPacket(data);
     }
 
-    public override void SetTimeout(int timeout)
+    public override void OnFeedbackReceived(int feedback)
     {
     }
 
-    public override void SendText(string text)
+    public override void OnTransportReported(string transport)
     {
         // Only these two transport names mark the connection relayed; any other name leaves
         // Relayed unchanged. A null name throws.
-        if (text.Equals("stun") || text.Equals("relay"))
+        if (transport.Equals("stun") || transport.Equals("relay"))
         {
             Relayed = true;
         }
     }
 
-    public override void Close()
+    public override void OnIncomingTunnel()
     {
         eventListener.OnIncomingTunnel();
     }
