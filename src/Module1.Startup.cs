@@ -9,16 +9,16 @@ internal partial class Module1
 	internal static unsafe int InitializeEncodedPointers()
 	{
 		int result = 0;
-		if (Module1.y() == true)
+		if (Module1.y())
 		{
 			// Each allocated block is 128 bytes, and 32 is that size divided by the 4-byte width
 			// the list nodes use for their pointers (128 / 4 = 32).
 			IntPtr block = Marshal.AllocHGlobal(128);
-			// Only the encoded form of the block address is stored. r7 starts out equal to r6, so
-			// both point at the empty start of the block.
-			Module1.r6 = unchecked((delegate*<void>*)Module1.EncodePointer(block.ToPointer()));
-			Module1.r7 = Module1.r6;
-			Module1.r4 = 32u;
+			// Only the encoded form of the block address is stored. exitListEnd starts out equal to
+			// exitListBegin, so both point at the empty start of the block.
+			Module1.exitListBegin = unchecked((delegate*<void>*)Module1.EncodePointer(block.ToPointer()));
+			Module1.exitListEnd = Module1.exitListBegin;
+			Module1.exitListCapacity = 32u;
 			result = 1;
 		}
 		return result;
@@ -29,12 +29,12 @@ internal partial class Module1
 	{
 		// This returns 1 whether or not y() allowed the allocation, unlike
 		// InitializeEncodedPointers, which returns 0 when nothing was allocated.
-		if (Module1.y() == true)
+		if (Module1.y())
 		{
 			IntPtr block = Marshal.AllocHGlobal(128);
-			Module1.r3 = unchecked((delegate*<void>*)Module1.EncodePointer(block.ToPointer()));
-			Module1.r5 = Module1.r3;
-			Module1.r2 = 32u;
+			Module1.secondaryExitListBegin = unchecked((delegate*<void>*)Module1.EncodePointer(block.ToPointer()));
+			Module1.secondaryExitListEnd = Module1.secondaryExitListBegin;
+			Module1.secondaryExitListCapacity = 32u;
 		}
 		return 1;
 	}
@@ -51,23 +51,19 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Pops nodes off the list headed by sc until it is empty. The head argument is not read. Each
-    /// node is unlinked before it is freed, so sc never refers to freed memory.
+    /// Pops nodes off the list headed by freeList until it is empty. The head argument is not read.
+    /// Each node is unlinked before it is freed, so freeList never refers to freed memory.
     /// </summary>
     internal static unsafe void ReleaseFreeList(NativeNodeHead* head)
     {
-        if (Module1.sc != null)
+        while (Module1.freeList != null)
         {
-            do
-            {
-                NativeNode* node = Module1.sc;
-                // Read the next link before a() and c() run on the node, because its memory cannot
-                // be read after c() frees it.
-                Module1.sc = (NativeNode*)(*(int*)Module1.sc);
-                Module1.a(node);
-                Module1.c((void*)node);
-            }
-            while (Module1.sc != null);
+            NativeNode* node = Module1.freeList;
+            // Read the next link before a() and c() run on the node, because its memory cannot
+            // be read after c() frees it.
+            Module1.freeList = (NativeNode*)(*(int*)Module1.freeList);
+            Module1.a(node);
+            Module1.c((void*)node);
         }
     }
 
@@ -91,9 +87,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Pushes a new 8-byte node at the head of sc, linking it to the old head and storing the tag.
-    /// If allocation returns null, sc becomes null and the rest of the list is no longer reachable
-    /// from sc.
+    /// Pushes a new 8-byte node at the head of freeList, linking it to the old head and storing the
+    /// tag. If allocation returns null, freeList becomes null and the rest of the list is no longer
+    /// reachable from freeList.
     /// </summary>
     internal static unsafe void PushFreeNode(NativeTag* tag)
     {
@@ -104,7 +100,7 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                *(int*)ptr = (int)Module1.sc;
+                *(int*)ptr = (int)Module1.freeList;
                 *(int*)((long)ptr + 4) = (int)tag;
                 node = ptr;
                 completed = true;
@@ -124,7 +120,7 @@ internal partial class Module1
                 Module1.c((void*)ptr);
             }
         }
-        Module1.sc = node;
+        Module1.freeList = node;
     }
 
     [DebuggerStepThrough()]

@@ -6,19 +6,19 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-    internal static uint r2;
+    internal static uint secondaryExitListCapacity;
 
-    internal static unsafe delegate*<void>* r3;
+    internal static unsafe delegate*<void>* secondaryExitListBegin;
 
-    internal static uint r4;
+    internal static uint exitListCapacity;
 
-    internal static unsafe delegate*<void>* r5;
+    internal static unsafe delegate*<void>* secondaryExitListEnd;
 
-    internal static unsafe delegate*<void>* r6;
+    internal static unsafe delegate*<void>* exitListBegin;
 
-    internal static unsafe delegate*<void>* r7;
+    internal static unsafe delegate*<void>* exitListEnd;
 
-    internal static unsafe NativeNode* sc;
+    internal static unsafe NativeNode* freeList;
 
     internal static unsafe void* a(uint size)
     {
@@ -84,10 +84,10 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void r()
     {
-        ReleaseBlock(r6);
-        ReleaseBlock(r3);
-        r6 = r7 = null;
-        r3 = r5 = null;
+        ReleaseBlock(exitListBegin);
+        ReleaseBlock(secondaryExitListBegin);
+        exitListBegin = exitListEnd = null;
+        secondaryExitListBegin = secondaryExitListEnd = null;
     }
 
     /// <summary>
