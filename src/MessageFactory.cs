@@ -112,29 +112,29 @@ public class MessageFactory
     /// </summary>
     public static MemoryStream SerializeMessage(ControlMessage message)
     {
-        MemoryStream memoryStream = new MemoryStream();
-        MemoryStream memoryStream2 = new MemoryStream();
+        MemoryStream frameStream = new MemoryStream();
+        MemoryStream bodyStream = new MemoryStream();
         // The body is serialized first so that its length can go into the header.
-        Serializer.Serialize(memoryStream2, message);
-        memoryStream2.Position = 0L;
+        Serializer.Serialize(bodyStream, message);
+        bodyStream.Position = 0L;
         EventHeader eventHeader = new EventHeader();
-        eventHeader.SetLength((uint)memoryStream2.Length);
-        MemoryStream memoryStream3 = new MemoryStream();
+        eventHeader.SetLength((uint)bodyStream.Length);
+        MemoryStream headerStream = new MemoryStream();
         // Skip 2 bytes for the prefix. Its value is known only after the header has been
         // serialized.
-        memoryStream3.Position = 2L;
-        Serializer.Serialize(memoryStream3, eventHeader);
-        memoryStream3.Position = 0L;
+        headerStream.Position = HeaderLength;
+        Serializer.Serialize(headerStream, eventHeader);
+        headerStream.Position = 0L;
         // The header length is cast to ushort, passed through Module1.ToUpperCharacter, and
         // written by BitConverter in machine byte order.
-        byte[] value = BitConverter.GetBytes(Module1.ToUpperCharacter((ushort)(memoryStream3.Length - 2)));
-        memoryStream3.Write(value, 0, 2);
+        byte[] value = BitConverter.GetBytes(Module1.ToUpperCharacter((ushort)(headerStream.Length - HeaderLength)));
+        headerStream.Write(value, 0, HeaderLength);
         // Rewind so that CopyTo includes the prefix. The body stream was already rewound after
         // serialization.
-        memoryStream3.Position = 0L;
-        memoryStream3.CopyTo(memoryStream);
-        memoryStream2.CopyTo(memoryStream);
+        headerStream.Position = 0L;
+        headerStream.CopyTo(frameStream);
+        bodyStream.CopyTo(frameStream);
         // The returned stream is positioned at its end, so readers must rewind it first.
-        return memoryStream;
+        return frameStream;
     }
 }

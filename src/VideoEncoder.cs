@@ -97,7 +97,7 @@ public class VideoEncoder
         Console.WriteLine("VideoEncoderInterface:: forcing key frame");
 
         if (throughputCritical)
-            AnalyticsReporter.Instance.Report((AnalyticsEventArgs)80);
+            AnalyticsReporter.Instance.Report(AnalyticsEventArgs.KeyFrameForced);
 
         Module1.RequestEncoderKeyFrame(nativeEncoder);
     }
@@ -109,12 +109,12 @@ public class VideoEncoder
 
     public unsafe void SetBitrate(double bitrate)
     {
-        AnalyticsReporter.Instance.Report((AnalyticsEventArgs)74);
+        AnalyticsReporter.Instance.Report(AnalyticsEventArgs.BitrateSet);
         Module1.SetEncoderBitrate(nativeEncoder, bitrate);
     }
     public unsafe void SetFrameRate(double frameRate)
     {
-        AnalyticsReporter.Instance.Report((AnalyticsEventArgs)75);
+        AnalyticsReporter.Instance.Report(AnalyticsEventArgs.FrameRateSet);
         Module1.SetEncoderFrameRate(nativeEncoder, frameRate);
     }
     public unsafe void SetQuality(int quality)
@@ -135,11 +135,9 @@ public class VideoEncoder
 
     public double GetElapsedSeconds()
     {
-        double elapsed;
         // Environment.TickCount wraps about every 24.9 days; the int subtraction still gives the
         // right difference across one wrap.
-        elapsed = (double)(Environment.TickCount - m_startTick) / 1000; //in seconds
-        return elapsed;
+        return (double)(Environment.TickCount - m_startTick) / 1000; //in seconds
     }
 
     public unsafe void SetEnabled(bool enabled)

@@ -167,13 +167,13 @@ namespace AppSharingClasses
                 Module1.ReleaseBlock(memory);
                 throw;
             }
-            Thread thread = (processThread = new Thread(ProcessLoop));
-            thread.Start();
+            processThread = new Thread(ProcessLoop);
+            processThread.Start();
             // The decode thread exists only when the object was constructed with decode true.
             if (decodeEnabled)
             {
-                thread = (decodeThread = new Thread(DecodeLoop));
-                thread.Start();
+                decodeThread = new Thread(DecodeLoop);
+                decodeThread.Start();
             }
         }
 
@@ -185,28 +185,20 @@ namespace AppSharingClasses
 
         public unsafe void ProcessLoop()
         {
-            if (running)
+            while (running)
             {
-                do
-                {
-                    // Each native pass returns the number of milliseconds to sleep before the next
-                    // pass.
-                    Thread.Sleep(Module1.ProcessChannel(channel));
-                }
-                while (running);
+                // Each native pass returns the number of milliseconds to sleep before the next
+                // pass.
+                Thread.Sleep(Module1.ProcessChannel(channel));
             }
             Console.WriteLine("RTP Process thread exiting");
         }
 
         public unsafe void DecodeLoop()
         {
-            if (running)
+            while (running)
             {
-                do
-                {
-                    Thread.Sleep(Module1.DecodeChannel(channel));
-                }
-                while (running);
+                Thread.Sleep(Module1.DecodeChannel(channel));
             }
             Console.WriteLine("RTP Decode thread exiting");
         }
