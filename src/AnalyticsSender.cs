@@ -56,8 +56,7 @@ public class AnalyticsSender
 		
 		try
 		{
-			bool succeeded = task.Result.IsSuccessStatusCode;
-        	if(succeeded == true)
+			if (task.Result.IsSuccessStatusCode)
         	{
 				listener.OnRequestSucceeded();
 			}

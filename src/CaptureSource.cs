@@ -23,14 +23,10 @@ public partial class CaptureSource : IDisposable
     public static CaptureSource FindRegionUnderWindow(Window window)
     {
         System.Drawing.Point point = default(System.Drawing.Point);
-        double num = window.Width * 0.5;
-        point.X = (int)(window.Left + num);
-        double num2 = window.Height * 0.5;
-        point.Y = (int)(window.Top + num2);
-        List<CaptureSource>.Enumerator enumerator = GetCaptureSources().GetEnumerator();
-        while (enumerator.MoveNext())
+        point.X = (int)(window.Left + window.Width * 0.5);
+        point.Y = (int)(window.Top + window.Height * 0.5);
+        foreach (CaptureSource current in GetCaptureSources())
         {
-            CaptureSource current = enumerator.Current;
             if (current.Bounds.Contains(point.X, point.Y))
             {
                 return current;
@@ -44,10 +40,8 @@ public partial class CaptureSource : IDisposable
     /// </summary>
     public static CaptureSource FindRegionAt(System.Drawing.Point point)
     {
-        List<CaptureSource>.Enumerator enumerator = GetCaptureSources().GetEnumerator();
-        while (enumerator.MoveNext())
+        foreach (CaptureSource current in GetCaptureSources())
         {
-            CaptureSource current = enumerator.Current;
             if (current.Bounds.Contains(point.X, point.Y))
             {
                 return current;

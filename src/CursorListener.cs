@@ -21,11 +21,9 @@ using System.Windows;
             // 18432-byte native scratch buffer for cursor image data.
             buffer = (byte*)Module1.c(18432u);
             
-            Size value2 = new Size();
-            this.cursorSize = value2;
+            this.cursorSize = new Size();
 
-            Point value = new Point();
-            this.hotspot = value;
+            this.hotspot = new Point();
             
             
 
@@ -44,9 +42,8 @@ using System.Windows;
             Console.WriteLine("CursorListener Stop Called");
             sink = null;
             this.running = false;
-            // Waits up to 750 ms (0x2ee) for the worker thread to stop on its own before aborting
-            // it.
-            if (!this.thread.Join(0x2ee))
+            // Waits up to 750 ms for the worker thread to stop on its own before aborting it.
+            if (!this.thread.Join(750))
             {
                 this.thread.Abort();
             }

@@ -46,7 +46,7 @@ public partial class DisplayMetrics
         public static Rect GetScreenRect(bool a_osRelative)
         {
             int width, height;
-            if (a_osRelative == true)
+            if (a_osRelative)
             {
 
                 width = GetWidth(true);
@@ -63,15 +63,14 @@ public partial class DisplayMetrics
             // produces a rectangle.
             if (width >= 0 && height >= 0)
             {
-                Rect result = new Rect(0.0, 0.0, width, height);
-                return result;
+                return new Rect(0.0, 0.0, width, height);
             }
             return Rect.Empty;
         }
      
      public static int GetWidth(bool a_osRelative)
 	 {
-	     if (a_osRelative == true)
+	     if (a_osRelative)
 	     {
 	         double metric = Module1.GetSystemMetrics(0);
 	         // Multiplies by the scale, then truncates. For example, a metric of 1280 at scale 1.5
@@ -86,7 +85,7 @@ public partial class DisplayMetrics
 	
 	public static int GetHeight(bool a_osRelative)
 	{
-	    if (a_osRelative == true)
+	    if (a_osRelative)
 	    {
 	        double metric = Module1.GetSystemMetrics(1);
 	        return (int)(GetScaleFactor() * metric);

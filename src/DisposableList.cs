@@ -10,19 +10,12 @@ using System;
 
 		private void DisposeAll()
 		{
-			System.Collections.Generic.LinkedList<object>.Enumerator enumerator = Disposables.GetEnumerator();
-			object item;
-			if (enumerator.MoveNext())
+			foreach (object item in Disposables)
 			{
-				do
+				if (item is IDisposable)
 				{
-					item = enumerator.Current;
-					if (item is IDisposable)
-					{
-						((IDisposable)item).Dispose();
-					}
+					((IDisposable)item).Dispose();
 				}
-				while (enumerator.MoveNext());
 			}
 		}
 

@@ -787,16 +787,12 @@ internal partial class Module1
     {
         RecordItem* item = first;
         // An empty range destroys nothing.
-        if (item != last)
+        while (item != last)
         {
-            do
-            {
-                crj(item);
-                // The stride must equal the 272-byte record size, or the loop never lands exactly
-                // on the end pointer.
-                item = (RecordItem*)((nuint)item + 272);
-            }
-            while (item != last);
+            crj(item);
+            // The stride must equal the 272-byte record size, or the loop never lands exactly
+            // on the end pointer.
+            item = (RecordItem*)((nuint)item + 272);
         }
     }
 
@@ -919,15 +915,11 @@ internal partial class Module1
             a((VectorBase*)vector);
             FdItem* last = (FdItem*)(*(int*)((nuint)vector + 4));
             FdItem* item = (FdItem*)(*(int*)vector);
-            if (item != last)
+            while (item != last)
             {
-                do
-                {
-                    // Each 52-byte item is torn down in place before the storage is freed.
-                    a(item, 0);
-                    item = (FdItem*)((nuint)item + 52);
-                }
-                while (item != last);
+                // Each 52-byte item is torn down in place before the storage is freed.
+                a(item, 0);
+                item = (FdItem*)((nuint)item + 52);
             }
             c((void*)(*(int*)vector));
             *(int*)vector = 0;
@@ -1205,15 +1197,11 @@ internal partial class Module1
     internal static unsafe void DestroyF0Range(F0Vector* vector, F0Item* first, F0Item* last)
     {
         F0Item* item = first;
-        if (item != last)
+        while (item != last)
         {
-            do
-            {
-                crs(item);
-                // The stride must match the 52-byte F0 entry size.
-                item = (F0Item*)((nuint)item + 52);
-            }
-            while (item != last);
+            crs(item);
+            // The stride must match the 52-byte F0 entry size.
+            item = (F0Item*)((nuint)item + 52);
         }
     }
 
