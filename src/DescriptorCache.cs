@@ -69,10 +69,10 @@ public class DescriptorCache : IDisposable
         if (disposing)
         {
             // Releases the last handle kept by SelectLargestEntry.
-            NativeCursorInfo* ptr = cachedHandle;
-            if (ptr != null)
+            NativeCursorInfo* handle = cachedHandle;
+            if (handle != null)
             {
-                Module1.DestroyIcon(ptr);
+                Module1.DestroyIcon(handle);
             }
         }
     }

@@ -377,10 +377,10 @@ internal partial class Module1
     internal static unsafe void FreeClientHandle(ClientHandle* handle)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
+        GCHandle gcHandle = (GCHandle)value;
         // After Free the slot is zeroed, so a later GetClientTarget on this record does not reuse
         // the released handle value.
-        gCHandle.Free();
+        gcHandle.Free();
         *(int*)handle = 0;
     }
 
@@ -389,10 +389,10 @@ internal partial class Module1
     internal static unsafe ClientHandle* SetClientTarget(ClientHandle* handle, RTPClientInterface target)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
+        GCHandle gcHandle = (GCHandle)value;
         // The target is replaced in place, so the same handle value stays valid across target
         // changes.
-        gCHandle.Target = target;
+        gcHandle.Target = target;
         return handle;
     }
 
@@ -400,10 +400,10 @@ internal partial class Module1
     internal static unsafe RTPClientInterface GetClientTarget(ClientHandle* handle)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
+        GCHandle gcHandle = (GCHandle)value;
         // The cast throws InvalidCastException if the target is not an RTPClientInterface. An
         // empty target comes back as null, and the next member call on it throws.
-        return (RTPClientInterface)gCHandle.Target;
+        return (RTPClientInterface)gcHandle.Target;
     }
 
     [SecuritySafeCritical]
@@ -422,8 +422,8 @@ internal partial class Module1
     internal static unsafe void FreeSessionHandle(SessionHandle* handle)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
-        gCHandle.Free();
+        GCHandle gcHandle = (GCHandle)value;
+        gcHandle.Free();
         *(int*)handle = 0;
     }
 
@@ -432,8 +432,8 @@ internal partial class Module1
     internal static unsafe SessionHandle* SetSessionTarget(SessionHandle* handle, SessionClient target)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
-        gCHandle.Target = target;
+        GCHandle gcHandle = (GCHandle)value;
+        gcHandle.Target = target;
         return handle;
     }
 
@@ -441,18 +441,18 @@ internal partial class Module1
     internal static unsafe SessionClient GetSessionTarget(SessionHandle* handle)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
-        return (SessionClient)gCHandle.Target;
+        GCHandle gcHandle = (GCHandle)value;
+        return (SessionClient)gcHandle.Target;
     }
 
     [SecuritySafeCritical]
     internal static unsafe SessionClient GetSessionHost(SessionHandle* handle)
     {
         IntPtr value = new IntPtr(*(int*)handle);
-        GCHandle gCHandle = (GCHandle)value;
+        GCHandle gcHandle = (GCHandle)value;
         // This is identical to GetSessionTarget. The target must be a SessionClient or the cast
         // throws.
-        return (SessionClient)gCHandle.Target;
+        return (SessionClient)gcHandle.Target;
     }
 
     internal static unsafe NativeBuffer2* AppendString(NativeBuffer2* text, uint position, sbyte* characters)
@@ -1139,7 +1139,7 @@ internal partial class Module1
             a((VectorBase*)vector);
             // The elements are destroyed first, then the storage is freed, then begin, end and
             // capacity are zeroed.
-            a(vector, (afe*)(*(int*)vector), (afe*)(*(int*)((nuint)vector + 4)));
+            a(vector, (FtItem*)(*(int*)vector), (FtItem*)(*(int*)((nuint)vector + 4)));
             c((void*)(*(int*)vector));
             *(int*)vector = 0;
             *(int*)((nuint)vector + 8) = 0;

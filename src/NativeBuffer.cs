@@ -6,21 +6,21 @@ using System.Runtime.InteropServices;
 internal struct NativeBuffer
 {
     [SpecialName]
-    public unsafe static void CopyFrom(NativeBuffer* a, NativeBuffer* b)
+    public unsafe static void CopyFrom(NativeBuffer* target, NativeBuffer* source)
     {
-        *((int*)a) = 0;
-        *((int*)a + 1) = 0;
-        Module1.a((NativeCopyTarget*)a, (NativeCopyTarget*)b);
+        *((int*)target) = 0;
+        *((int*)target + 1) = 0;
+        Module1.a((NativeCopyTarget*)target, (NativeCopyTarget*)source);
     }
 
     [SpecialName]
-    public unsafe static void Release(NativeBuffer* a)
+    public unsafe static void Release(NativeBuffer* buffer)
     {
         // The second int holds the handle to release; zero means nothing is held.
-        uint num = (uint)*((int*)a + 1);
-        if (num != 0u)
+        uint handle = (uint)*((int*)buffer + 1);
+        if (handle != 0u)
         {
-            Module1.b(num);
+            Module1.b(handle);
         }
     }
 }

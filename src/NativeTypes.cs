@@ -579,7 +579,7 @@ internal struct WriteTarget
 }
 
 [NativeCppClass]
-internal struct afe
+internal struct FtItem
 {
 }
 

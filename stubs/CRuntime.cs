@@ -237,7 +237,7 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe void a(FtVector* vector, afe* first, afe* last)
+    internal static unsafe void a(FtVector* vector, FtItem* first, FtItem* last)
     {
     }
 
