@@ -45,8 +45,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe NativeNode* InitNode(NativeNode* node, NativeNode* next, NativeTag* tag)
     {
-        *(int*)node = ((int)next);
-        *(int*)((long)node + 4) = ((int)tag);
+        *(int*)node = (int)next;
+        *(int*)((long)node + 4) = (int)tag;
         return node;
     }
 

@@ -219,7 +219,7 @@ internal partial class Module1
     {
         // The word at offset 4 is a 32-bit pointer to another object whose ClientHandle sits 12
         // bytes in. The int arithmetic relies on a 32-bit process.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged(((int)status));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged(status);
     }
 
     internal static unsafe void HandleRpsiMessage(ClientNotifier* notifier, uint id, ulong status)
@@ -228,14 +228,14 @@ internal partial class Module1
         Console.WriteLine("Got RPSI!!!");
         // The 64-bit argument is truncated to int before forwarding, so only its low 32 bits reach
         // the client.
-        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged(((int)status));
+        GetClientTarget((ClientHandle*)(*(int*)((nuint)notifier + 4) + 12)).NotifyStatusChanged((int)status);
     }
 
     internal static unsafe void ForwardEvent(EventRouter* router, uint bitrate, byte fractionLoss, uint rtt)
     {
         // The word at offset 4 of the router is taken as the ChannelState pointer. The byte and
         // uint arguments are widened or reinterpreted as int.
-        EnqueueChannelEntry((ChannelState*)(*(int*)((nuint)router + 4)), bitrate, ((int)fractionLoss), ((int)rtt));
+        EnqueueChannelEntry((ChannelState*)(*(int*)((nuint)router + 4)), bitrate, fractionLoss, (int)rtt);
     }
 
     internal static unsafe int WriteBufferToTarget(WriteTarget* target, int flags, void* buffer, int length)
@@ -307,7 +307,7 @@ internal partial class Module1
         // its RTPClientInterface through that slot.
         handleSlot = (ChannelState*)((nuint)channel + 12);
         // The bitrate is reported before the statistics.
-        GetClientTarget((ClientHandle*)handleSlot).NotifyBitrateChanged(((int)bitrate));
+        GetClientTarget((ClientHandle*)handleSlot).NotifyBitrateChanged((int)bitrate);
         GetClientTarget((ClientHandle*)handleSlot).NotifyStatistics(fractionLoss, rtt, GetChannelNackRatio(channel), GetChannelOutRate(channel));
     }
 
